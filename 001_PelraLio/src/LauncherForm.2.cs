@@ -181,7 +181,7 @@ namespace PelraLio
             // Few cores or the lite setting: halve the animation rate.
             lite = Environment.ProcessorCount <= 2 || Program.Ini("lite") == "1";
             dirtyRects.Add(new Rectangle(0, 0, w, h));
-            renderTimer.Tick += (s, e) => RenderFrame();
+            renderTimer.Tick += RenderTick;
             // Classic mode swaps layering for a colour key. Magenta pixels become see-through, and
             // fade stays at full opacity.
             if (layered && Program.Ini("classic") == "1")
@@ -193,7 +193,7 @@ namespace PelraLio
                 TransparencyKey = Color.Magenta;
             }
             // Processes started later inherit K3L_ROOT from this process.
-            Load += (s, e) => { FontProbe.Report(); Environment.SetEnvironmentVariable("K3L_ROOT", Environment.CurrentDirectory); ShowLayered(); SpeedBegin(); };
+            Load += (s, e) => { FontProbe.Report(); Environment.SetEnvironmentVariable("K3L_ROOT", Environment.CurrentDirectory); StartRendering(s, e); FormLoaded(s, e); };
 
             autoUpd = Program.AutoUpdate();
             gmMode = Program.Ini("gm") == "1";
@@ -213,21 +213,18 @@ namespace PelraLio
             // 83 ms is about 12 frames per second; lite mode's 166 ms halves that. This replaces
             // the 30 set above.
             animTimer.Interval = lite ? 166 : 83;
-            animTimer.Tick += (s, e) => { if (pvpMsg.Length == 0) TickRows(); };
+            animTimer.Tick += (s, e) => { if (pvpMsg.Length == 0) SweepTick(s, e); };
             animTimer.Start();
-            serverTimer.Tick += (s, e) => { PollServer(); PollAnnouncement(); };
+            serverTimer.Tick += ServerTick;
             serverTimer.Start();
-            maintTimer.Tick += (s, e) => { if (inMaint()) PollMaint(); };
+            maintTimer.Tick += MaintTick;
             maintTimer.Start();
             MouseDown += OnDown;
             MouseUp += OnUp;
             MouseMove += OnMove;
-            MouseLeave += (s, e) => SetHot(null);
+            MouseLeave += ClearHover;
             KeyPreview = true;
-            KeyDown += (s, e) => { if (e.KeyCode == Keys.F5) Begin(true); else if (e.KeyCode == Keys.F1) Report.Show(this); };
-            // The animRaised flag makes this run once, and BeginInvoke defers it until the Shown
-            // handler has returned.
-            Shown += (s, e) => { if (hasKey && !animRaised) { animRaised = true; BeginInvoke((MethodInvoker)(() => RaiseAnim(false))); } };
+            KeyDown += HandleKey;
         }
 
         void BuildMenu()

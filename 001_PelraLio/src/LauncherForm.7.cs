@@ -15,7 +15,6 @@ namespace PelraLio {
   static readonly Color StatusText=Color.FromArgb(252,241,230), ErrorText=Color.FromArgb(255,130,105), OnText=Color.FromArgb(110,235,110), OffText=Color.FromArgb(255,110,90), Grey=Color.FromArgb(170,164,156);
   static readonly Rectangle CARD1=new Rectangle(140,186,350,256), CARD2=new Rectangle(498,186,346,256), PILL1=new Rectangle(198,352,228,29), PILL2=new Rectangle(572,353,214,27);
   static readonly Rectangle SEL1=new Rectangle(178,389,268,44), SEL2=new Rectangle(542,389,258,44), NEWS=new Rectangle(151,452,676,108), BAR=new Rectangle(158,535,662,23);
-  enum BarMode{Busy=0,Progress=1,Ready=2,Error=3,Idle=4}
   void CheckOne(int which){
    var host=Program.GameHost();
    int port=which==1?TEST_LOGIN_PORT:which==2?33010:loginPort;

@@ -37,7 +37,7 @@ namespace PelraLio
         const string TEST_HEADER = "TEST SERVER : GM ONLY";
         const TextFormatFlags TF = TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding;
 
-        enum BarMode { Hidden, Ready, Progress, Done }
+        enum BarMode { Hidden, Ready, Progress, Done, Busy, Error, Idle, Status }
 
         BarMode barMode = BarMode.Hidden;
         bool filesOk, installing;

@@ -267,8 +267,9 @@ namespace PelraLio {
             try {
                 FontStyle got;
                 FontFamily fam = SafeFamily(family, style, out got);
-                // The family is disposed once the Font has been built from it.
-                if (fam != null) using (fam) return new Font(fam, size, got);
+                // The family is disposed once the Font has been built from its name, so the Font
+                // holds no reference to the disposed family.
+                if (fam != null) using (fam) return new Font(fam.Name, size, got);
             } catch (Exception ex) { FontNote("font " + family + " " + size + " " + style, ex); }
             // Never throw, never show a dialog. The metrics are intact, only the face differs.
             try { return new Font(SystemFonts.DefaultFont.FontFamily, size, style); }

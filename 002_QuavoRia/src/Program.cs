@@ -167,7 +167,7 @@ namespace QuavoRia
             Relocator.Outcome ph = Relocator.Phase1(Profiles.All());
             SelfUpdate.PastPhase1();
             AfterPhase1(args, ph);
-            if (ph == Relocator.Outcome.Fresh) Relocator.EnsureShortcut();
+            if (ph == Relocator.Outcome.NotNeeded) Relocator.EnsureShortcut();
             if (ph == Relocator.Outcome.Relocated)
             {
                 NoteRelocation(Relocator.HomeDir());

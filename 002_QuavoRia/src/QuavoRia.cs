@@ -123,7 +123,7 @@ namespace QuavoRia
         }
         // Writes a different port only when the current one equals `from` and both have the
         // same number of digits; the file's last-write time is restored after the write.
-        private static bool SetPort(string dir, int from, int to)
+        internal static bool SetPort(string dir, int from, int to)
         {
             try
             {

@@ -31,6 +31,10 @@ namespace QuavoRia
         private static string[] Urls(EngineCore core)
         {
             List<string> urls = new List<string>();
+            // A loopback endpoint in K3REPORT_URL (the tester modes --report-ui/--report-test) is
+            // used alone, as K3MAINT_TEST is for maint.php.
+            string test = Environment.GetEnvironmentVariable("K3REPORT_URL");
+            try { if (!string.IsNullOrEmpty(test) && new Uri(test).IsLoopback) return new string[] { test }; } catch { }
             foreach (string site in core.SiteRoots(true))
                 urls.Add(site + "api/report.php" + (Tag(core).Length > 0 ? "?srv=" + Tag(core) : ""));
             return urls.ToArray();
@@ -323,6 +327,11 @@ namespace QuavoRia
             new string[] { "C", "เกมเด้ง" },
             new string[] { "O", "อื่น ๆ" }
         };
+        // The old standalone launcher reports as the classic server, from its own game folder
+        // and under its own user agent.
+        private static EngineCore Classic() { return new EngineCore(Profiles.Classic(), PelraLio.Program.Dir) { UserAgent = PelraLio.Program.USER_AGENT }; }
+        public static void Show(IWin32Window owner) { Show(owner, Classic()); }
+        public static string Send(string issue, string account, string note, out string error) { return Send(Classic(), issue, account, note, out error); }
         public static void Show(IWin32Window owner, EngineCore core)
         {
             string issue = "", acc = "", note = "";
