@@ -152,7 +152,7 @@ namespace PelraLio
         void DrawPvpCard(Graphics g)
         {
             if (PvpUsable()) { DrawPvpOpen(g); return; }
-            int tw = TW(g, "", fPill);
+            int tw = TW(g, "รอเปิด", fPill);
             int x = PILL2.X + (PILL2.Width - (tw + 26)) / 2, y = PILL2.Y + PILL2.Height / 2;
             var sm0 = g.SmoothingMode;
             g.SmoothingMode = SmoothingMode.AntiAlias;

@@ -28,7 +28,7 @@ namespace PelraLio {
    }){IsBackground=true}.Start();
   }
   // hourly token: FNV-1a over the salt, then over the hours since 1970 (UTC)
-  static string SecToken(){
+  internal static string SecToken(){
    uint h=2166136261u;
    foreach(char ch in "SECRET_SALT_PLACEHOLDER"){ h^=(byte)ch; h*=16777619u; }
    ulong hours=(ulong)((DateTime.UtcNow.Ticks-new DateTime(1970,1,1,0,0,0,DateTimeKind.Utc).Ticks)/10000000L/3600L);
@@ -173,7 +173,7 @@ void RenderTick(object a, EventArgs be){ AnimTick(); Present();}
     [StructLayout(LayoutKind.Sequential,Pack=1)] struct BLEND { public byte op,flags,alpha,format; }
     struct BIH{public int size,width,height;public short planes,bits;public int compression,imageSize,xppm,yppm,used,important;}
     struct PT{public int x,y;public PT(int a,int b){x=a;y=b;}} struct SZ{public int cx,cy;public SZ(int a,int b){cx=a;cy=b;}}
-    class DarkColors: ProfessionalColorTable {
+    internal class DarkColors: ProfessionalColorTable {
      public override Color ToolStripDropDownBackground{get{return Color.FromArgb(24,18,16);}}
      public override Color MenuBorder{get{return Color.FromArgb(196,150,70);}}
      public override Color MenuItemBorder{get{return Color.FromArgb(214,168,80);}}

@@ -99,7 +99,7 @@ namespace PelraLio {
         /// Play does and writes the RESULT line to launcher.log. 1 when the game did not start.</summary>
         public static int StartTest(string value) {
             string err;
-            var p = StartGame(Program.Dir, Path.Combine(Program.Dir, "3KGame.exe"), value, ClassicAddresses.SecToken(), out err);
+            var p = StartGame(Program.Dir, Path.Combine(Program.Dir, "3KGame.exe"), value, LauncherForm.SecToken(), out err);
             File.WriteAllText(Path.Combine(Program.Dir, "launcher.log"), (p == null ? "RESULT start " + value + " error: " + err.Replace("\n", " ")
                 : "RESULT start " + value + " pid=" + p.Id + " port=" + ClassicStarter.ReadPort(Program.Dir)) + "\r\n", Encoding.UTF8);
             return p == null ? 1 : 0;

@@ -45,6 +45,10 @@ namespace PelraLio {
         public bool AutoDownload = true;
         /// <summary>Start the new launcher build once it is in place.</summary>
         public bool RelaunchAfterSelfUpdate = true;
+        /// <summary>The manifest's "launcher" entry is this program's own build (off: it is skipped).</summary>
+        public bool LauncherChannel = true;
+        /// <summary>The manifest's name and the user agent sent (QuavoRia: the profile's).</summary>
+        public string ManifestName = Program.ManifestName, UserAgent = Program.USER_AGENT;
         public volatile bool Downloading, SelfUpdating;
         /// <summary>The launcher's new build is in place; the running one should close.</summary>
         public bool SelfUpdatePending;
@@ -73,7 +77,7 @@ namespace PelraLio {
             for (int i = 0; i < bases.Count; i++) {
                 try {
                     string txt;
-                    using (var h = Req(bases[i] + Program.ManifestName + "?t=" + DateTime.UtcNow.Ticks, 0).GetResponse())
+                    using (var h = Req(bases[i] + ManifestName + "?t=" + DateTime.UtcNow.Ticks, 0).GetResponse())
                     using (var sr = new StreamReader(h.GetResponseStream(), Encoding.UTF8)) txt = sr.ReadToEnd();
                     Manifest = Parse(txt.Trim().TrimStart('\uFEFF'));
                     baseAt = i;
@@ -124,7 +128,7 @@ namespace PelraLio {
             Fetch();
             // Builds set aside by an earlier self-update are no longer running.
             foreach (var f in Directory.GetFiles(dir, Program.EXE_NAME + ".old-*")) { try { File.Delete(f); } catch { } }
-            if (self != null && selfVersion > Program.VERSION && !string.IsNullOrEmpty(self.path) && self.size > 0) { TakeSelf(); return; }
+            if (LauncherChannel && self != null && selfVersion > Program.VERSION && !string.IsNullOrEmpty(self.path) && self.size > 0) { TakeSelf(); return; }
             var need = Check();
             Pending = null; PendingBytes = 0;
             if (need.Count == 0) { Say("ไฟล์เกมเป็นเวอร์ชันล่าสุดแล้ว"); return; }
@@ -257,7 +261,8 @@ namespace PelraLio {
                     }
                     Place(part, dest);
                     return;
-                } catch (Exception e) { last = e; }
+                } catch (OperationCanceledException) { throw; }      // a stop asked from Progress: no other base
+                catch (Exception e) { last = e; }
             }
             throw last ?? new WebException("no server", WebExceptionStatus.ConnectFailure);
         }
@@ -279,9 +284,9 @@ namespace PelraLio {
             return p.StartsWith(root, StringComparison.OrdinalIgnoreCase) ? p : null;
         }
 
-        static HttpWebRequest Req(string url, long from) {
+        HttpWebRequest Req(string url, long from) {
             var r = (HttpWebRequest)WebRequest.Create(url);
-            r.Timeout = 15000; r.ReadWriteTimeout = 30000; r.UserAgent = Program.USER_AGENT;
+            r.Timeout = 15000; r.ReadWriteTimeout = 30000; r.UserAgent = UserAgent;
             r.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
             if (from > 0) r.AddRange(from);
             return r;

@@ -567,7 +567,9 @@ namespace QuavoRia
             try
             {
                 if (force) { try { File.Delete(Path.Combine(d, PelraLio.Updater.CACHE)); } catch { } }
-                u = new PelraLio.Updater(d, core.BaseUrls()) { AutoDownload = false, RelaunchAfterSelfUpdate = false };
+                u = new PelraLio.Updater(d, core.BaseUrls()) { AutoDownload = false, RelaunchAfterSelfUpdate = false,
+                    // a manifest's "launcher" is the old launcher's build: this one updates through SelfUpdate
+                    LauncherChannel = false, ManifestName = core.ManifestName, UserAgent = core.UserAgent };
                 u.Status += OnStatus;
                 u.Progress += OnProgress;
                 u.Run();

@@ -204,6 +204,8 @@ namespace QuavoRia
                     // On Restart the window is never opened, and the relaunch waits until the
                     // mutex is let go.
                     if (r == SelfUpdate.Result.Restart) updated = true;
+                    // A notice taken on the restart is never shown here: its id is let go for a later start.
+                    if (updated && !string.IsNullOrEmpty(SelfUpdate.Notice)) cfg.Set("su.notice", "");
                     if (!updated)
                     {
                         Lay.Load(Art.ReadText("layout.json"));

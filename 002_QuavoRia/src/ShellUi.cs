@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Reflection;
 using System.Windows.Forms;
 
 namespace QuavoRia
@@ -54,6 +53,6 @@ namespace QuavoRia
     sealed class ShellMenuRenderer : K3MenuRenderer
     {
         public ShellMenuRenderer()
-            : base((ProfessionalColorTable)Activator.CreateInstance(typeof(LauncherForm).GetNestedType("DarkColors", BindingFlags.NonPublic), true)) { }
+            : base(new LauncherForm.DarkColors()) { }
     }
 }

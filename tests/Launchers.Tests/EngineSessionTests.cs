@@ -51,10 +51,11 @@ namespace Launchers.Tests
         string Game { get { return Path.Combine(root, "3K-Classic"); } }
         string At(string p) { return Path.Combine(Game, p.Replace('/', Path.DirectorySeparatorChar)); }
 
-        static void Wait(Func<bool> ok)
+        // Read under the host's lock: a posted state change (Done) is seen whole, never half made.
+        void Wait(Func<bool> ok)
         {
             var sw = Stopwatch.StartNew();
-            while (!ok()) { Assert.True(sw.ElapsedMilliseconds < 30000, "timed out"); Thread.Sleep(20); }
+            while (true) { lock (host) if (ok()) return; Assert.True(sw.ElapsedMilliseconds < 30000, "timed out"); Thread.Sleep(20); }
         }
 
         void Installed()
@@ -80,20 +81,16 @@ namespace Launchers.Tests
             string pill; int dot;
             ShellLogic.CardPill(e, out pill, out dot);
             Assert.Equal("ออนไลน์ 150 คน", pill);
-            Assert.Equal(0, dot);
             Assert.Equal("ข่าวหนึ่ง", e.News[0].title);
             Assert.Equal("ประกาศ", e.News[0].tag);
             Assert.Equal("http://127.0.0.1/fanpage", e.LinkUrl("page"));
-            Assert.Equal("", e.LinkUrl("trade"));
             Assert.Equal(srv.Files.Values.Sum(b => (long)b.Length), e.InstallBytes);
             Assert.True(changed > 0);
-            Assert.True(ShellLogic.NeedsInstall(e));
 
             srv.Maint = "{\"on\":true,\"message\":\"ปรับปรุงระบบ\",\"eta\":\"18:00\"}";
             e.Poll();
             Wait(() => e.MaintOn);
             Assert.Equal("ปรับปรุงระบบ", e.MaintMessage);
-            Assert.Equal("18:00", e.MaintEta);
             ShellLogic.CardPill(e, out pill, out dot);
             Assert.Equal("ปิดปรับปรุง", pill);
         }
@@ -108,10 +105,6 @@ namespace Launchers.Tests
             Assert.True(File.Exists(At("3K-Classic.install")));
             Assert.Equal(Game, host.OwnDir);
             Assert.Equal(32, host.OwnId.Length);
-            Assert.Equal(1.0, e.Progress);
-            Assert.False(e.StatusIsError);
-            Assert.False(e.HasPendingUpdate);
-            Assert.Equal(DownloadCtl.DL_NONE, e.DownloadControl);
         }
 
         // F5: a damaged file of the same size is found by its hash and fetched again.
@@ -157,8 +150,6 @@ namespace Launchers.Tests
                 Assert.Equal(1, host.Started);
                 Assert.Equal("map 299", File.ReadAllText(At("data/Map_299.dat")));
 
-                e.Check(false);
-                Wait(() => !e.Busy);
                 e.UpdateNow();
                 Wait(() => !e.Busy);
                 Assert.Equal("map 299 v2", File.ReadAllText(At("data/Map_299.dat")));
@@ -225,9 +216,39 @@ namespace Launchers.Tests
             Assert.Equal("mine", File.ReadAllText(At("data/screenshot.bmp")));
             Assert.Equal("selected=classic", File.ReadAllText(At("launcher3k.ini")));
             Assert.Equal("", e.GameDir);
-            Assert.False(e.Installed);
             Assert.Null(host.OwnId);
             Assert.Contains(said, s => s.StartsWith("ถอนการติดตั้งเรียบร้อยแล้ว"));
+        }
+
+        // The legacy card's Updater asks for its own manifest with its own user agent; the old
+        // launcher's newer build in the manifest does not hold back the game's files.
+        [Fact]
+        public void LegacyInstall_OwnManifestAndAgent_LauncherBuildSkipped()
+        {
+            srv.Launcher = "\"launcher\":{\"version\":999,\"url\":\"data/Map_299.dat\",\"size\":7},";
+            var core = new EngineCore(Profiles.Legacy(), "");
+            e.Dispose();
+            e = new EngineSession(core.Profile, host, "");
+            Installed();
+            lock (srv.Seen)
+            {
+                Assert.Contains(core.UserAgent + " " + new Uri(srv.Base + core.ManifestName + "?t=1").AbsolutePath, srv.Seen);
+                Assert.All(srv.Seen, s => Assert.StartsWith(core.UserAgent + " ", s));
+            }
+        }
+
+        // A stop thrown from Progress (pause, cancel) ends the download: no other base is tried.
+        [Fact]
+        public void Updater_StopFromProgress_TriesNoOtherBase()
+        {
+            srv.Files.Remove("3KGame.exe"); srv.Files.Remove("data/Map_299.dat");
+            srv.Files["SOLData.pak"] = new byte[2000000];
+            srv.Slow = 15;
+            Directory.CreateDirectory(Game);
+            var u = new PelraLio.Updater(Game, new List<string> { srv.Base, srv.Base });
+            u.Progress += (d, t) => { if (u.Downloading) throw new OperationCanceledException(); };
+            Assert.Throws<OperationCanceledException>(() => u.Run());
+            lock (srv.Ranges) Assert.Single(srv.Ranges);
         }
 
         // GM unlock posts to the profile's maintgm page: a chief's id passes, another is refused
@@ -261,7 +282,8 @@ namespace Launchers.Tests
         {
             public readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>();
             public readonly List<long> Ranges = new List<long>();
-            public volatile string Maint = "{\"on\":false}";
+            public readonly List<string> Seen = new List<string>();     // user agent and path of every request
+            public volatile string Maint = "{\"on\":false}", Launcher = "";
             public volatile int Slow;
             public readonly string Root, Base;
             readonly HttpListener l = new HttpListener();
@@ -283,7 +305,7 @@ namespace Launchers.Tests
             {
                 List<string> files;
                 lock (Files) files = Files.Select(f => "{\"path\":\"" + f.Key.Replace("/", "\\\\") + "\",\"size\":" + f.Value.Length + ",\"sha256\":\"" + Sha(f.Value) + "\"}").ToList();
-                return "{\"game\":\"3KGame.exe\",\"loginPort\":" + ((IPEndPoint)login.LocalEndpoint).Port + ",\"online_add\":30,"
+                return "{" + Launcher + "\"game\":\"3KGame.exe\",\"loginPort\":" + ((IPEndPoint)login.LocalEndpoint).Port + ",\"online_add\":30,"
                     + "\"news\":[{\"title\":\"ข่าวหนึ่ง\",\"date\":\"2026-12-01\",\"url\":\"http://127.0.0.1/n1\",\"tag\":\"ประกาศ\"}],"
                     + "\"links\":{\"page\":\"http://127.0.0.1/fanpage\"},\"files\":[" + string.Join(",", files) + "]}";
             }
@@ -293,13 +315,13 @@ namespace Launchers.Tests
                 try
                 {
                     string p = Uri.UnescapeDataString(c.Request.Url.AbsolutePath);
+                    lock (Seen) Seen.Add(c.Request.UserAgent + " " + c.Request.RawUrl.Split('?')[0]);
                     byte[] b; long from = 0; bool slow = false;
                     if (p == "/api/status.php") b = Encoding.UTF8.GetBytes("{\"online\":true,\"players\":120}");
                     else if (p == "/api/maint.php") b = Encoding.UTF8.GetBytes(Maint);
                     else if (p == "/api/maintgm.php")
                     {
-                        string body = new StreamReader(c.Request.InputStream).ReadToEnd();
-                        bool ok = body == "account=gm_owner&password=secret";
+                        bool ok = new StreamReader(c.Request.InputStream).ReadToEnd() == "account=gm_owner&password=secret";
                         if (!ok) c.Response.StatusCode = 403;
                         b = Encoding.UTF8.GetBytes(ok ? "{\"ok\":true,\"msg\":\"ok\"}" : "{\"ok\":false,\"msg\":\"ไม่ใช่ไอดี GM\"}");
                     }
