@@ -457,7 +457,7 @@ namespace QuavoRia
         /// k is the arc diameter, not the radius. Passing the height gives fully round ends, as the
         /// progress track does.
         /// </summary>
-        private static GraphicsPath Round(RectangleF r, float k)
+        internal static GraphicsPath Round(RectangleF r, float k)
         {
             var p = new GraphicsPath();
             p.AddArc(r.X, r.Y, k, k, 180, 90);

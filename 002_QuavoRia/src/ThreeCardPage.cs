@@ -153,15 +153,9 @@ namespace QuavoRia
         /// </summary>
         public static GraphicsPath Round(Rectangle r, int radius)
         {
-            var p = new GraphicsPath();
             int d = Math.Min(2 * radius, Math.Min(r.Width, r.Height));
-            if (d <= 0) { p.AddRectangle(r); return p; }
-            p.AddArc(r.X, r.Y, d, d, 180, 90);
-            p.AddArc(r.Right - d, r.Y, d, d, 270, 90);
-            p.AddArc(r.Right - d, r.Bottom - d, d, d, 0, 90);
-            p.AddArc(r.X, r.Bottom - d, d, d, 90, 90);
-            p.CloseFigure();
-            return p;
+            if (d <= 0) { var p = new GraphicsPath(); p.AddRectangle(r); return p; }
+            return Painter.Round(r, d);
         }
 
         /// <summary>
