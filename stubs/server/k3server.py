@@ -209,7 +209,7 @@ class H(BaseHTTPRequestHandler):
             acc, pw = q.get("account", [""])[0], q.get("password", [""])[0]
             if gm_ok(acc, pw):
                 return self.send(200, {"ok": True, "msg": "GM " + acc + " ปลดล็อกแล้ว"})
-            return self.send(403, {"ok": False, "msg": "ไอดีหรือรหัสผ่านไม่ถูกต้อง หรือไม่ใช่ไอดี GM"})
+            return self.send(403, {"ok": False, "msg": "ปฏิเสธไอดี " + acc + ": รหัสผ่านไม่ถูกต้องหรือไม่ใช่ GM"})
         if re.fullmatch(r"/(.*?)api/report\.php", path):
             return self.send(*report(body))
         self.send(404, {"error": "not found"})

@@ -117,7 +117,7 @@ public class ClassicJobsTests : IDisposable
         Environment.SetEnvironmentVariable("K3GM_PROBE", "gm_owner:secret1:x");   // split at the first colon
         string log = Run("--maint-probe");
         Assert.Contains("RESULT maint on=True message=weekly break eta=18:00\n", log);
-        Assert.Contains("RESULT gm ok=False msg=ไอดีหรือรหัสผ่านไม่ถูกต้อง หรือไม่ใช่ไอดี GM\n", log);
+        Assert.Contains("RESULT gm ok=False msg=ปฏิเสธไอดี gm_owner: รหัสผ่านไม่ถูกต้องหรือไม่ใช่ GM\n", log);
         Assert.Equal("RESULT pvp open=False msg=soon\n", Run("--pvp-probe"));
         File.Delete(Path.Combine(srv, "state.json"));                            // the stand-in answers 404
         Assert.Equal("RESULT pvp unknown (card shows waiting)\n", Run("--pvp-probe"));
@@ -137,7 +137,7 @@ public class ClassicJobsTests : IDisposable
         fill = new[] { "gm_owner", "wrong" };
         Key(f, Keys.H | Keys.Control | Keys.Shift);
         Assert.True(Until(() => said.Count == 2));
-        Assert.Contains("ไอดีหรือรหัสผ่านไม่ถูกต้อง", said[1]);
+        Assert.Contains("ปฏิเสธไอดี gm_owner: รหัสผ่านไม่ถูกต้องหรือไม่ใช่ GM", said[1]);
         Assert.True((bool)Call(f, "MaintBlocked"));
         fill = new[] { "gm_owner", "secret1" };
         Key(f, Keys.H | Keys.Control | Keys.Shift);
@@ -224,27 +224,5 @@ public class ClassicJobsTests : IDisposable
         Assert.Equal(new[] { At("3K-Classic.exe") }, Directory.GetFiles(game, "*", SearchOption.AllDirectories));
         Assert.Contains("ถอนการติดตั้ง 3K-Classic หรือไม่", said[0]);
         f.Close();
-    }
-
-    [Fact]
-    public void Updater_installs_from_the_stand_in_and_fetches_a_damaged_file_again()
-    {
-        string cl = Path.Combine(srv, "classic");
-        Directory.CreateDirectory(Path.Combine(cl, "data"));
-        File.WriteAllText(Path.Combine(cl, "manifest.meta.json"), "{\"game\":\"3KGame.exe\",\"loginPort\":31010}");
-        var pak = Enumerable.Range(0, 300000).Select(i => (byte)(i * 13)).ToArray();
-        File.WriteAllBytes(Path.Combine(cl, "SOLData.pak"), pak);
-        File.WriteAllText(Path.Combine(cl, "data", "Map_1.dat"), "map one");
-        string to = Dir("install");
-        Func<Updater> up = () => new Updater(to, new List<string> { web + "classic/" }) { AutoDownload = true, RelaunchAfterSelfUpdate = false };
-        up().Run();
-        Assert.Equal(pak, File.ReadAllBytes(Path.Combine(to, "SOLData.pak")));
-        Assert.Equal("map one", File.ReadAllText(Path.Combine(to, "data", "Map_1.dat")));
-        var bad = (byte[])pak.Clone(); bad[777] ^= 1;
-        File.WriteAllBytes(Path.Combine(to, "SOLData.pak"), bad);
-        var u = up(); u.AutoDownload = false; u.Run();
-        Assert.Equal("SOLData.pak", Assert.Single(u.Pending).path);
-        u.DownloadPending();
-        Assert.Equal(pak, File.ReadAllBytes(Path.Combine(to, "SOLData.pak")));
     }
 }

@@ -222,6 +222,7 @@ namespace Launchers.Tests
 
         // The legacy card's Updater asks for its own manifest with its own user agent; the old
         // launcher's newer build in the manifest does not hold back the game's files.
+        // Only legacy can: the classic manifest name is the Updater's own default, legacy's is not.
         [Fact]
         public void LegacyInstall_OwnManifestAndAgent_LauncherBuildSkipped()
         {

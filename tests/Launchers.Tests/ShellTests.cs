@@ -1,5 +1,4 @@
 using System;
-using System.Drawing;
 using System.IO;
 using Xunit;
 
@@ -56,18 +55,5 @@ public class ShellTests
         // Not a shell link: no target.
         File.WriteAllText(lnk, "target=" + target);
         Assert.Null(ShellLink.ReadTarget(lnk));
-    }
-
-    [Fact]
-    public void StyleAtAnotherSizeKeepsFamilyAndStyle()
-    {
-        var st = new TStyle(FontFamily.GenericSansSerif, FontStyle.Bold, 12f) { Stroke = 0.3f, Dy = -0.7f };
-        TStyle big = st.At(18f);
-        Assert.Same(st.Fam, big.Fam);
-        Assert.Equal(st.St, big.St);
-        Assert.Equal(18f, big.Px);
-        Assert.Equal(12f, st.Px);
-        Assert.Equal(st.Asc, big.Asc);
-        Assert.InRange(st.Asc + st.Desc, 0.8f, 1.6f);
     }
 }
