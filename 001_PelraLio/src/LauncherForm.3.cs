@@ -236,7 +236,6 @@ namespace PelraLio
                 g.FillRectangle(b, 158, 474, 662, 1);
             }
 
-            int dateW = TW(g, "", fNews) + 2;
             for (int i = 0; i < 4; i++)
             {
                 int y = ROW_Y + i * ROW_H;
@@ -255,6 +254,7 @@ namespace PelraLio
                 g.SmoothingMode = sm;
 
                 string d = string.IsNullOrEmpty(news[i].date) ? "" : "[ " + news[i].date + " ]";
+                int dateW = TW(g, d, fNews) + 2;
                 TextRenderer.DrawText(g, news[i].title ?? "", fNews, new Rectangle(ROW_X0 + 20, y, 638 - dateW - ROW_H, ROW_H), cc, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
                 if (d.Length > 0) TextRenderer.DrawText(g, d, fNews, new Rectangle(ROW_X1 - dateW, y, dateW + 2, ROW_H), i == hoverRow ? NewsHover : DateText, TextFormatFlags.NoPrefix | TextFormatFlags.Right | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
             }

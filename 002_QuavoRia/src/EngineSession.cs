@@ -901,8 +901,8 @@ namespace QuavoRia
         public void OpenUrl(string url)
         {
             if (string.IsNullOrEmpty(url)) return;
-            try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
-            catch (Exception e) { Program.Log("open-url", e); }
+            // A failure reaches the caller, which logs it and tells the user.
+            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
         }
         /// <summary>The manifest's link for key ("page", "group", "trade", "donate"), or "".</summary>
         public string LinkUrl(string key)

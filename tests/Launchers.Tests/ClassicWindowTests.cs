@@ -64,6 +64,23 @@ public class ClassicWindowTests : IDisposable
         }
     }
 
+    // The news date column is sized from the date it draws: the whole "[ date ]" shows left of
+    // the row's right edge (x 818), not only its last character.
+    [Fact]
+    public void Preview_news_shows_the_whole_date()
+    {
+        File.WriteAllText(Path.Combine(dir, "dated.json"), "[{\"title\":\"ข่าว\",\"date\":\"15/12/2026\"}]");
+        File.WriteAllText(Path.Combine(dir, "undated.json"), "[{\"title\":\"ข่าว\",\"date\":\"\"}]");
+        Assert.Equal(0, Run("--preview=dated.png --preview-news=dated.json"));
+        Assert.Equal(0, Run("--preview=undated.png --preview-news=undated.json"));
+        using (var a = new Bitmap(Path.Combine(dir, "dated.png"))) using (var b = new Bitmap(Path.Combine(dir, "undated.png")))
+        {
+            int differ = 0;
+            for (int x = 750; x < 805; x++) for (int y = 477; y < 490; y++) if (a.GetPixel(x, y) != b.GetPixel(x, y)) differ++;
+            Assert.True(differ > 30, "date drawn over " + differ + " px");
+        }
+    }
+
     [Fact]
     public void Nogui_writes_launcher_log_with_a_RESULT_line()
     {

@@ -263,6 +263,27 @@ namespace Launchers.Tests
             Assert.Equal("ไม่ใช่ไอดี GM", msg);
         }
 
+        // The window's home button on a machine that can't open an address: the toast tells so.
+        [Fact]
+        public void Window_HomeLinkThatCannotOpen_ShowsTheToast()
+        {
+            const System.Reflection.BindingFlags ANY = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public
+                | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static;
+            typeof(ShellForm).Assembly.GetType("QuavoRia.RealEngines").GetMethod("Setup", ANY).Invoke(null, null);
+            Lay.Load(Art.ReadText("layout.json"));
+            var f = QuavoRia.Program.MakeWindow(new ShellSettings(Path.Combine(root, "launcher3k.ini")), 0);
+            try
+            {
+                typeof(ShellForm).GetMethod("DoClick", ANY).Invoke(f, new object[] { "home" });
+                Assert.Equal("เปิดลิงก์ไม่ได้", ((ViewState)typeof(ShellForm).GetField("view", ANY).GetValue(f)).Toast);
+            }
+            finally
+            {
+                foreach (var x in (IServerEngine[])typeof(ShellForm).GetField("eng", ANY).GetValue(f)) (x as IDisposable)?.Dispose();
+                f.Dispose();
+            }
+        }
+
         sealed class Host : IEngineHost
         {
             public int Started;
