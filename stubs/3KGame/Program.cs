@@ -2,7 +2,7 @@
 // real game and talks to no server. It appends one JSON line to 3KGame.record in its own folder
 // telling how it was started (working folder, arguments, env K3S, K3PATH, K3SRV, the server.ini
 // it sees), then stays up until a file 3KGame.quit appears beside it or K3GAME_SECONDS (default 2)
-// have passed.
+// have passed. Copies started together take turns at the record through 3KGame.record.lock.
 using System;
 using System.IO;
 using System.Text;
@@ -30,7 +30,11 @@ static class Program {
             ",\"cwd\":" + J(cwd) + ",\"args\":[" + a + "],\"K3S\":" + J(Environment.GetEnvironmentVariable("K3S")) +
             ",\"K3PATH\":" + J(Environment.GetEnvironmentVariable("K3PATH")) + ",\"K3SRV\":" + J(Environment.GetEnvironmentVariable("K3SRV")) +
             ",\"server_ini\":" + J(iniText) + "}\n";
-        File.AppendAllText(Path.Combine(own, "3KGame.record"), line);
+        string rec = Path.Combine(own, "3KGame.record"), lck = rec + ".lock";
+        for (;;) {                                        // the lock file is made only if it is not there
+            try { new FileStream(lck, FileMode.CreateNew).Dispose(); break; } catch (IOException) { Thread.Sleep(10); }
+        }
+        try { File.AppendAllText(rec, line); } finally { File.Delete(lck); }
         double secs;
         if (!double.TryParse(Environment.GetEnvironmentVariable("K3GAME_SECONDS"), System.Globalization.NumberStyles.Float,
             System.Globalization.CultureInfo.InvariantCulture, out secs)) secs = 2;

@@ -25,6 +25,7 @@ public class ClassicJobsTests : IDisposable
     readonly HashSet<Form> seen = new HashSet<Form>();
     string[] fill = new string[0];                         // typed into the next dialog's text boxes
     bool decline;                                          // answer No/Cancel instead of OK/Yes
+    Form win;                                              // the window Open() made, closed by Dispose if a test left it
 
     public ClassicJobsTests()
     {
@@ -48,6 +49,7 @@ public class ClassicJobsTests : IDisposable
         ["K3REPORT_URL"] = api + "report.php", ["K3MIRROR_TEST"] = "http://127.0.0.1:9/", ["K3GAME_SECONDS"] = "1", ["K3GM_PROBE"] = "" };
     public void Dispose()
     {
+        if (win != null && !win.IsDisposed) win.Close();   // its dialog timer stops with it
         try { server.Kill(); } catch { }
         foreach (var e in Env()) Environment.SetEnvironmentVariable(e.Key, null);
         try { Directory.Delete(root, true); } catch { }
@@ -87,7 +89,9 @@ public class ClassicJobsTests : IDisposable
             foreach (var x in f.GetType().GetFields(ANY).Where(x => x.FieldType == t.GetType()).Select(x => x.GetValue(f)).Append(t))
                 ((System.Windows.Forms.Timer)x).Stop();
         };
-        t.Start(); f.Show();
+        t.Start(); f.Show(); win = f;
+        // FormLoaded's icon thread rewrites launcher.ini once, just after the window opens: as a user, wait for it
+        Assert.True(Until(() => { try { return File.ReadAllText(At("launcher.ini")).Contains("icon=30"); } catch (IOException) { return false; } }));
         return f;
     }
     void Answer()
@@ -162,7 +166,7 @@ public class ClassicJobsTests : IDisposable
         Assert.True(Until(() => Get<object>(f, "maint") != null));
         Call(f, "StartGame");
         Assert.True(f.IsDisposed);                                               // the launcher closes after Play
-        Assert.True(Until(() => File.Exists(At("3KGame.record")) && File.ReadAllLines(At("3KGame.record")).Length == 2));
+        Assert.True(Until(() => File.Exists(At("3KGame.record")) && File.ReadAllText(At("3KGame.record")).Count(c => c == '\n') == 2));
         var rec = File.ReadAllLines(At("3KGame.record"));
         string g = rec.First(r => r.Contains("\"args\":[]")), v = rec.First(r => r.Contains("--pid"));
         Assert.Contains("\"K3S\":\"" + Call(f.GetType(), "SecToken") + "\",\"K3PATH\":null,\"K3SRV\":null", g);

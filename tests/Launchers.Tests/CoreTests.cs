@@ -8,6 +8,9 @@ using System.Text;
 using System.Threading;
 using Xunit;
 
+// The test classes share process-wide environment settings and one X display: one collection at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Launchers.Tests
 {
     // These tests change process-wide settings (environment, Program.DataDir): run them alone.

@@ -40,7 +40,7 @@ public class PvpTests : IDisposable
         Assert.True(p.WaitForExit(60000));
         Assert.Equal(0, p.ExitCode);
         Assert.StartsWith("RESULT start pvp pid=", File.ReadAllText(Path.Combine(dir, "launcher.log")));
-        Assert.True(Until(() => File.Exists(Path.Combine(dir, "3KGame.record")), 20000));   // the game writes it once started
+        Assert.True(Until(() => File.Exists(Path.Combine(dir, "3KGame.record")) && Record().EndsWith("\n"), 20000));   // the game writes its line once started
         Assert.Contains("Port=33010", Record());
         Assert.Matches("\"K3S\":\"[0-9a-f]{8}\"", Record());
         Assert.True(Until(() => ClassicStarter.ReadPort(dir) == 31010 && !File.Exists(Path.Combine(dir, Pvp.PIDS)), 20000));
