@@ -30,14 +30,14 @@ public class ClassicJobsTests : IDisposable
     public ClassicJobsTests()
     {
         game = Dir("game"); srv = Dir("srv");
-        File.Copy(Find("001_PelraLio/bin/Debug/net48/3K-Classic.exe"), At("3K-Classic.exe"));
-        File.Copy(Find("stubs/3KGame/bin/Debug/net48/3KGame.exe"), At("3KGame.exe"));
+        File.Copy(StartupTests.Find("001_PelraLio/bin/Debug/net48/3K-Classic.exe"), At("3K-Classic.exe"));
+        File.Copy(StartupTests.Find("stubs/3KGame/bin/Debug/net48/3KGame.exe"), At("3KGame.exe"));
         File.WriteAllText(At("launcher.ini"), "classic=1\r\n");
         File.WriteAllText(Path.Combine(srv, "gm_accounts.txt"), "gm_owner:secret1\n");
         State(false, "", true, "");
         var l = new TcpListener(IPAddress.Loopback, 0); l.Start();
         int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
-        server = Process.Start(new ProcessStartInfo("python3", "\"" + Find("stubs/server/k3server.py") + "\" \"" + srv + "\" --port " + port)
+        server = Process.Start(new ProcessStartInfo("python3", "\"" + StartupTests.Find("stubs/server/k3server.py") + "\" \"" + srv + "\" --port " + port)
             { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
         server.ErrorDataReceived += (s, e) => { }; server.BeginErrorReadLine();
         server.StandardOutput.ReadLine();                  // "k3server on ..." once it listens
@@ -57,12 +57,6 @@ public class ClassicJobsTests : IDisposable
 
     string Dir(string n) { var d = Path.Combine(root, n); Directory.CreateDirectory(d); return d; }
     string At(string n) => Path.Combine(game, n);
-    static string Find(string rel)
-    {
-        for (var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); d != null; d = d.Parent)
-            if (File.Exists(Path.Combine(d.FullName, rel))) return Path.Combine(d.FullName, rel);
-        throw new FileNotFoundException(rel);
-    }
     void State(bool maint, string eta, bool pvp, string msg) => File.WriteAllText(Path.Combine(srv, "state.json"),
         "{\"online\":true,\"players\":7,\"maint\":{\"on\":" + (maint ? "true" : "false") + ",\"message\":\"weekly break\",\"eta\":\"" + eta +
         "\"},\"pvp\":{\"open\":" + (pvp ? "true" : "false") + ",\"msg\":\"" + msg + "\"}}");

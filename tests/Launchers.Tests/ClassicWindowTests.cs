@@ -18,17 +18,10 @@ public class ClassicWindowTests : IDisposable
     public ClassicWindowTests()
     {
         Directory.CreateDirectory(dir);
-        File.Copy(Find("001_PelraLio/bin/Debug/net48/3K-Classic.exe"), Path.Combine(dir, "3K-Classic.exe"));
+        File.Copy(StartupTests.Find("001_PelraLio/bin/Debug/net48/3K-Classic.exe"), Path.Combine(dir, "3K-Classic.exe"));
         File.WriteAllText(Path.Combine(dir, "launcher.ini"), "classic=1\r\n");
     }
     public void Dispose() { try { Directory.Delete(dir, true); } catch { } }
-
-    static string Find(string rel)
-    {
-        for (var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); d != null; d = d.Parent)
-            if (File.Exists(Path.Combine(d.FullName, rel))) return Path.Combine(d.FullName, rel);
-        throw new FileNotFoundException(rel);
-    }
 
     int Run(string args, int ms = 60000)
     {

@@ -14,18 +14,12 @@ public class PvpTests : IDisposable
     public PvpTests()
     {
         Directory.CreateDirectory(dir);
-        File.Copy(Find("stubs/3KGame/bin/Debug/net48/3KGame.exe"), Path.Combine(dir, "3KGame.exe"));
+        File.Copy(StartupTests.Find("stubs/3KGame/bin/Debug/net48/3KGame.exe"), Path.Combine(dir, "3KGame.exe"));
         Ini(31010);
         Environment.SetEnvironmentVariable("K3GAME_SECONDS", "1");
     }
     public void Dispose() { try { Directory.Delete(dir, true); } catch { } }
 
-    static string Find(string rel)
-    {
-        for (var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); d != null; d = d.Parent)
-            if (File.Exists(Path.Combine(d.FullName, rel))) return Path.Combine(d.FullName, rel);
-        throw new FileNotFoundException(rel);
-    }
     void Ini(int port) { File.WriteAllText(Path.Combine(dir, "server.ini"), "[Server]\r\nIp=127.0.0.1\r\nPort=" + port + "\r\n"); }
     string Record() { return File.ReadAllText(Path.Combine(dir, "3KGame.record")); }
     static bool Until(Func<bool> ok, int ms) { for (var t = DateTime.UtcNow.AddMilliseconds(ms); DateTime.UtcNow < t; Thread.Sleep(100)) if (ok()) return true; return ok(); }
@@ -35,7 +29,7 @@ public class PvpTests : IDisposable
     {
         // 3K-Classic.exe as a user's folder holds it: --start-test=pvp starts the game, then its own
         // --pvp-watch= copy restores server.ini once the game has gone.
-        File.Copy(Find("001_PelraLio/bin/Debug/net48/3K-Classic.exe"), Path.Combine(dir, "3K-Classic.exe"));
+        File.Copy(StartupTests.Find("001_PelraLio/bin/Debug/net48/3K-Classic.exe"), Path.Combine(dir, "3K-Classic.exe"));
         var p = Process.Start(new ProcessStartInfo("mono", "3K-Classic.exe --start-test=pvp") { WorkingDirectory = dir, UseShellExecute = false });
         Assert.True(p.WaitForExit(60000));
         Assert.Equal(0, p.ExitCode);
