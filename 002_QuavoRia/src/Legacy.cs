@@ -118,13 +118,8 @@ namespace QuavoRia
         public void Compose(ViewState v, string version)
         {
             var e = v.Cur;
-            using (Graphics g = Graphics.FromImage(Frame))
+            using (Graphics g = ThreeCardPage.Blank(Frame))
             {
-                g.CompositingMode = CompositingMode.SourceCopy;
-                g.Clear(Color.Transparent);
-                g.CompositingMode = CompositingMode.SourceOver;
-                g.SmoothingMode = SmoothingMode.AntiAlias;
-                g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
                 Rectangle fr = LegacyLayout.Frame;
                 using (GraphicsPath p = ThreeCardPage.Round(fr, LegacyLayout.RADIUS))
                 {

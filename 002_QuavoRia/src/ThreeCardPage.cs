@@ -52,13 +52,8 @@ namespace QuavoRia
 
         public void Compose(ViewState v, string version)
         {
-            using (Graphics g = Graphics.FromImage(Frame))
+            using (Graphics g = Blank(Frame))
             {
-                g.CompositingMode = CompositingMode.SourceCopy;
-                g.Clear(Color.Transparent);
-                g.CompositingMode = CompositingMode.SourceOver;
-                g.SmoothingMode = SmoothingMode.AntiAlias;
-                g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
                 var all = new Rectangle(0, 0, W, H);
                 using (GraphicsPath p = Round(all, 20))
                 using (var b = new LinearGradientBrush(all, Color.FromArgb(250, 40, 22, 14), Color.FromArgb(250, 12, 6, 4), LinearGradientMode.Vertical))
@@ -146,6 +141,20 @@ namespace QuavoRia
                 fonts[key] = f;
             }
             return f;
+        }
+
+        /// <summary>
+        /// Graphics on a page's frame, cleared to transparent and set to draw smoothed shapes and text.
+        /// </summary>
+        public static Graphics Blank(Bitmap frame)
+        {
+            Graphics g = Graphics.FromImage(frame);
+            g.CompositingMode = CompositingMode.SourceCopy;
+            g.Clear(Color.Transparent);
+            g.CompositingMode = CompositingMode.SourceOver;
+            g.SmoothingMode = SmoothingMode.AntiAlias;
+            g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
+            return g;
         }
 
         /// <summary>
