@@ -431,6 +431,14 @@ namespace PelraLio {
                 speedWin.Clear(); speedText = "";               /* ไม่ใช่จังหวะโหลด (ตรวจ/แตก) */
                 return;
             }
+            speedText = SpeedText(speedWin, done, total);
+            statusText = label; statusColor = StatusText;
+            // Only the bar area plus 2 px is repainted on each tick.
+            Invalidate(Rectangle.Inflate(BAR, 2, 2));
+        }
+
+        // Speed and time left over the last 6 s of a download; QuavoRia's card engine shows the same text.
+        internal static string SpeedText(Queue<KeyValuePair<DateTime, long>> speedWin, long done, long total) {
             DateTime now = DateTime.Now;
             speedWin.Enqueue(new KeyValuePair<DateTime, long>(now, done));
             while (speedWin.Count > 2 && (now - speedWin.Peek().Key).TotalSeconds > 6) speedWin.Dequeue();
@@ -449,10 +457,7 @@ namespace PelraLio {
                 s += "   เหลือ " + (eta >= 3600 ? (int)(eta / 3600) + " ชม. " + (int)(eta % 3600 / 60) + " นาที"
                         : eta >= 60 ? (int)(eta / 60) + " นาที" : (int)eta + " วินาที");
             }
-            speedText = s;
-            statusText = label; statusColor = StatusText;
-            // Only the bar area plus 2 px is repainted on each tick.
-            Invalidate(Rectangle.Inflate(BAR, 2, 2));
+            return s;
         }
 
         /* ── ตรวจสถานะเซิร์ฟเวอร์ ── */

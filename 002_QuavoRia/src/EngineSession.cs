@@ -639,19 +639,7 @@ namespace QuavoRia
         }
         private string Speed(long done, long total)
         {
-            lock (speedWin)
-            {
-                DateTime now = DateTime.Now;
-                speedWin.Enqueue(new KeyValuePair<DateTime, long>(now, done));
-                while (speedWin.Count > 2 && (now - speedWin.Peek().Key).TotalSeconds > 6) speedWin.Dequeue();
-                KeyValuePair<DateTime, long> first = speedWin.Peek();
-                double sec = (now - first.Key).TotalSeconds;
-                double bps = sec > 0.5 ? (done - first.Value) / sec : 0;
-                if (bps <= 0) return "";
-                double eta = (total - done) / bps;
-                return (bps / 1048576).ToString("0.0") + " MB/s   เหลือ " + (eta >= 3600 ? (int)(eta / 3600) + " ชม. " + (int)(eta % 3600 / 60) + " นาที"
-                    : eta >= 60 ? (int)(eta / 60) + " นาที" : (int)eta + " วินาที");
-            }
+            lock (speedWin) return PelraLio.LauncherForm.SpeedText(speedWin, done, total);
         }
 
         private void Done(PelraLio.Manifest m, List<PelraLio.FileEntry> need, Exception fail)
