@@ -83,8 +83,11 @@ public class ClassicJobsTests : IDisposable
             foreach (var x in f.GetType().GetFields(ANY).Where(x => x.FieldType == t.GetType()).Select(x => x.GetValue(f)).Append(t))
                 ((System.Windows.Forms.Timer)x).Stop();
         };
+        long before = new FileInfo(At("launcher.ini")).Length;
         t.Start(); f.Show(); win = f;
-        // FormLoaded's icon thread rewrites launcher.ini once, just after the window opens: as a user, wait for it
+        // FormLoaded's icon thread rewrites launcher.ini once, just after the window opens: as a user, wait for it.
+        // Opening the file in this process before that write begins would make it fail, so watch its length first.
+        Assert.True(Until(() => new FileInfo(At("launcher.ini")).Length > before));
         Assert.True(Until(() => { try { return File.ReadAllText(At("launcher.ini")).Contains("icon=30"); } catch (IOException) { return false; } }));
         return f;
     }
