@@ -14,8 +14,9 @@ public partial class LauncherForm : Form {
         using (GraphicsPath cap = RoundRect(outer, 8)) {
             using (SolidBrush b = new SolidBrush(Color.FromArgb(18, 10, 8)))
                 g.FillPath(b, cap);
-            using (Pen p = new Pen(new LinearGradientBrush(Rectangle.Inflate(BAR, 1, 1), Color.FromArgb(255, 226, 140),
-                        Color.FromArgb(150, 90, 20), LinearGradientMode.Vertical), 1.6f))
+            using (LinearGradientBrush gb = new LinearGradientBrush(Rectangle.Inflate(BAR, 1, 1), Color.FromArgb(255, 226, 140),
+                        Color.FromArgb(150, 90, 20), LinearGradientMode.Vertical))
+            using (Pen p = new Pen(gb, 1.6f))
                 g.DrawPath(p, cap);
         }
         Rectangle f = Rectangle.Inflate(BAR, -3, -3);
