@@ -264,13 +264,15 @@ namespace QuavoRia
                     float h = 26;
                     float w = lg.Width * h / lg.Height;
                     if (w > 78) { w = 78; h = lg.Height * w / lg.Width; }
-                    System.Drawing.Imaging.ImageAttributes ia = new System.Drawing.Imaging.ImageAttributes();
-                    // Logos of tabs that are neither selected nor hovered are drawn at 75%
-                    // opacity.
-                    if (!sel && !hot)
-                        ia.SetColorMatrix(new System.Drawing.Imaging.ColorMatrix { Matrix33 = 0.75f });
-                    g.DrawImage(lg, new System.Drawing.Rectangle((int)x, (int)(r.Y + (r.Height - h) / 2f), (int)w, (int)h),
-                        0, 0, lg.Width, lg.Height, System.Drawing.GraphicsUnit.Pixel, ia);
+                    using (System.Drawing.Imaging.ImageAttributes ia = new System.Drawing.Imaging.ImageAttributes())
+                    {
+                        // Logos of tabs that are neither selected nor hovered are drawn at 75%
+                        // opacity.
+                        if (!sel && !hot)
+                            ia.SetColorMatrix(new System.Drawing.Imaging.ColorMatrix { Matrix33 = 0.75f });
+                        g.DrawImage(lg, new System.Drawing.Rectangle((int)x, (int)(r.Y + (r.Height - h) / 2f), (int)w, (int)h),
+                            0, 0, lg.Width, lg.Height, System.Drawing.GraphicsUnit.Pixel, ia);
+                    }
                     x += w + 8;
                 }
                 System.Drawing.RectangleF tr = new System.Drawing.RectangleF(x, r.Y + 1, (r.Right - x) - 4, 18);

@@ -268,7 +268,7 @@ namespace QuavoRia
                 return false;
             }
             string k = Kind(dir);
-            if (k == "yaksa" || k == "legacy")
+            if (k == "yaksa" || k == "legacy" || k == "other-game")
             {
                 error = "โฟลเดอร์นี้ไม่ใช่โฟลเดอร์เกม 3K-Classic\nกด F5 เพื่อติดตั้งเกมในโฟลเดอร์ของเซิร์ฟนี้";
                 return false;
@@ -287,7 +287,7 @@ namespace QuavoRia
                 return false;
             }
             // The port is re-read after a possible rewrite. Only the GM test and Yaksa ports block
-            // the launch, so an unreadable port still starts the game.
+            // the launch, so an unreadable port still starts the game in a folder Kind calls Classic.
             int port = ReadPort(dir);
             if (port == GMTEST_PORT || port == YAKSA_PORT)
             {
@@ -468,8 +468,9 @@ namespace QuavoRia
                 ProcessStartInfo psi = new ProcessStartInfo(exe) { WorkingDirectory = dir, UseShellExecute = false };
                 psi.EnvironmentVariables["K3S"] = token;
                 // The game is given the Yaksa server name through K3SRV. The other starters remove
-                // this variable.
+                // this variable. K3PATH is set only for a web launch, as the other starters do.
                 psi.EnvironmentVariables["K3SRV"] = "yaksa";
+                if (viaWeb) psi.EnvironmentVariables["K3PATH"] = "web"; else psi.EnvironmentVariables.Remove("K3PATH");
                 if (Spawn(psi) == null) { error = "เปิดเกมไม่ได้"; return false; }
                 return true;
             }

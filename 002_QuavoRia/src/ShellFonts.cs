@@ -96,6 +96,13 @@ namespace QuavoRia {
       } catch (Exception e) { Note("font family '" + Name(fam) + "'", e); return false; }
     }
 
+    // The wanted style when the family has it, else the family's first style in StyleOrder,
+    // so a family with only a bold face still draws.
+    static FontStyle Avail(FontFamily fam, FontStyle want) {
+      if (!fam.IsStyleAvailable(want)) foreach (FontStyle s in StyleOrder) if (fam.IsStyleAvailable(s)) return s;
+      return want;
+    }
+
     // Opens a family by name and returns it only if it is usable.
     static FontFamily OpenUsable(string n) {
       FontFamily f = null;
@@ -137,7 +144,7 @@ namespace QuavoRia {
       for (int attempt = 0; attempt < 2; attempt++) {
         try {
           if (fam == null) throw new ArgumentNullException("fam");
-          FontStyle st = fam.IsStyleAvailable(want) ? want : FontStyle.Regular;
+          FontStyle st = Avail(fam, want);
           path.AddString(s, fam, (int)st, px, PointF.Empty, StringFormat.GenericTypographic);
           return true;
         } catch (Exception e) {
@@ -164,7 +171,7 @@ namespace QuavoRia {
       try {
         // The embedded bytes are registered with GDI first, so GDI text drawing can resolve an
         // embedded family as well.
-        if (fam != null) { Art.ForGdi(fam); return new Font(fam, pt, fam.IsStyleAvailable(st) ? st : FontStyle.Regular); }
+        if (fam != null) { Art.ForGdi(fam); return new Font(fam, pt, Avail(fam, st)); }
       } catch (Exception e) { Note("ui font fallback", e); }
       // These are last resorts, and the method can still return null.
       try { return new Font(SystemFonts.MessageBoxFont, st); } catch { }

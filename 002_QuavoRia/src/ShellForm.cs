@@ -177,6 +177,7 @@ namespace QuavoRia
                 // EnableWide changes Lay.W/Lay.H. The painter and the full-size buffers are
                 // rebuilt at the new size, or the frames and buffers would not match.
                 Painter.Defer = Small.On;
+                painter.Dispose();
                 painter = new Painter();               // restart the back + art cache at the new size
                 var is0 = Small.Size(Lay.W, Lay.H);
                 ClientSize = is0;
@@ -736,6 +737,7 @@ namespace QuavoRia
         {
             // view.Sel is set to 0 before the page is gone. The selected engine is switched only
             // if the legacy server was current.
+            if (legacyPage != null) legacyPage.Dispose();
             legacyPage = null;                       // the painter and hit test follow this
             view.Eng = new IServerEngine[] { eng[0], eng[1] };
             int was = view.Sel;
@@ -1180,7 +1182,7 @@ namespace QuavoRia
             folder.Click += delegate
             {
                 // The folder is quoted so paths with spaces open correctly.
-                try { var d = e.GameDir; if (!string.IsNullOrEmpty(d) && Directory.Exists(d)) System.Diagnostics.Process.Start("explorer.exe", "\"" + d + "\""); else Toast("ไม่พบโฟลเดอร์เกม"); }
+                try { var d = e.GameDir; if (!string.IsNullOrEmpty(d) && Directory.Exists(d)) System.Diagnostics.Process.Start("explorer.exe", "\"" + d + "\"")?.Dispose(); else Toast("ไม่พบโฟลเดอร์เกม"); }
                 catch (Exception ex) { Program.Log("open-folder", ex); Toast("เปิดโฟลเดอร์ไม่ได้"); }
             };
             var report = new ToolStripMenuItem("ส่งรายงานปัญหา (F1)");

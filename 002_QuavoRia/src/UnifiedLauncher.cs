@@ -94,11 +94,14 @@ namespace QuavoRia
                     while (read < start && (got = fs.Read(buf, read, (int)start - read)) > 0) read += got;
                     // UTF-8 แบบเคร่งก่อน ไม่ผ่านค่อยถอยไปใช้โค้ดเพจของระบบ
                     bool isUtf8 = true;
-                    // A strict decoder throws on invalid UTF-8. A cut that lands inside a
-                    // multi-byte character at the buffer start also fails this test, so that tail
-                    // falls back to the system code page.
-                    try { new UTF8Encoding(false, true).GetString(buf, 0, read); } catch { isUtf8 = false; }
-                    string tail = (isUtf8 ? Encoding.UTF8 : Encoding.Default).GetString(buf, 0, read);
+                    // A cut that lands inside a multi-byte character leaves up to three UTF-8
+                    // continuation bytes at the buffer start; they are skipped, so the strict test
+                    // below judges only whole characters.
+                    int skip = 0;
+                    if (start < fs.Length) while (skip < 3 && skip < read && (buf[skip] & 0xC0) == 0x80) skip++;
+                    // A strict decoder throws on invalid UTF-8.
+                    try { new UTF8Encoding(false, true).GetString(buf, skip, read - skip); } catch { isUtf8 = false; }
+                    string tail = isUtf8 ? Encoding.UTF8.GetString(buf, skip, read - skip) : Encoding.Default.GetString(buf, 0, read);
                     // Any line containing one of these words is replaced whole,
                     // case-insensitively. This includes words that only contain them, such as
                     // "bypass".
@@ -149,8 +152,8 @@ namespace QuavoRia
             catch (WebException ex)
             {
                 ms = (int)sw.ElapsedMilliseconds;
-                HttpWebResponse r = ex.Response as HttpWebResponse;
-                return r != null ? ((int)r.StatusCode).ToString() : ex.Status.ToString();
+                using (HttpWebResponse r = ex.Response as HttpWebResponse)
+                    return r != null ? ((int)r.StatusCode).ToString() : ex.Status.ToString();
             }
             catch (Exception ex) { ms = (int)sw.ElapsedMilliseconds; return ex.GetType().Name; }
         }
@@ -356,6 +359,7 @@ namespace QuavoRia
                 if (d.ShowFor(owner) != DialogResult.OK) return;
             }
             string code = null, err = "";
+            object gate = new object();
             using (K3Dialog d = new K3Dialog("แจ้งปัญหา", K3Icon.Info))
             {
                 d.BodyWidth = 330;
@@ -367,8 +371,12 @@ namespace QuavoRia
                     new Thread(delegate()
                     {
                         Action done = delegate { d.DialogResult = DialogResult.OK; d.Close(); };
-                        try { code = Report.Send(core, issue, acc, note, out err); }
-                        catch (Exception ex) { err = "ส่งไม่สำเร็จ ลองใหม่อีกครั้ง"; core.CrashLog("report", ex); }
+                        // Send sets its default error text before the upload. It reaches err only
+                        // when Send returns, so a hide during the upload still reads "still sending".
+                        string c = null, e = "";
+                        try { c = Report.Send(core, issue, acc, note, out e); }
+                        catch (Exception ex) { e = "ส่งไม่สำเร็จ ลองใหม่อีกครั้ง"; core.CrashLog("report", ex); }
+                        lock (gate) { code = c; err = e; }
                         // The dialog may already be closed and disposed through the hide button.
                         // BeginInvoke then throws, and that is swallowed.
                         try { d.BeginInvoke(done); } catch { }
@@ -377,17 +385,19 @@ namespace QuavoRia
                 d.AddButton("ซ่อน", DialogResult.Cancel, false);
                 d.ShowFor(owner);
             }
-            if (code == null)
+            string sent, why;
+            lock (gate) { sent = code; why = err; }
+            if (sent == null)
             {
-                // err stays "" until Send makes its first assignment. An empty err is shown as
+                // err stays "" until Send returns. An empty one is shown as
                 // "still sending, result will not be shown".
-                K3Dialog.Say(owner, err == "" ? "กำลังส่งอยู่ ผลจะไม่แสดงเพราะปิดหน้าต่างไปแล้ว" : err, "แจ้งปัญหา", K3Icon.Warn);
+                K3Dialog.Say(owner, why == "" ? "กำลังส่งอยู่ ผลจะไม่แสดงเพราะปิดหน้าต่างไปแล้ว" : why, "แจ้งปัญหา", K3Icon.Warn);
                 return;
             }
             // Clipboard access can fail when another process holds it. The code is still shown in
             // the message.
-            try { Clipboard.SetText(code); } catch { }
-            K3Dialog.Say(owner, "ส่งแล้ว รหัสของคุณคือ\n\n" + code + "\n\nคัดลอกรหัสให้แล้ว ส่งรหัสนี้ให้ทีมงานได้เลย", "แจ้งปัญหา", K3Icon.Info);
+            try { Clipboard.SetText(sent); } catch { }
+            K3Dialog.Say(owner, "ส่งแล้ว รหัสของคุณคือ\n\n" + sent + "\n\nคัดลอกรหัสให้แล้ว ส่งรหัสนี้ให้ทีมงานได้เลย", "แจ้งปัญหา", K3Icon.Info);
         }
     }
     internal static class ClassicAddresses

@@ -116,6 +116,17 @@ namespace Launchers.Tests
             }
         }
 
+        // A report's log tail cut inside a Thai letter is still read as UTF-8, so the password
+        // line is hidden and the Thai text stays whole.
+        [Fact]
+        public void ReportLogTailCutInsideAThaiLetterStaysUtf8()
+        {
+            string log = Path.Combine(dir, "3kgm.log");
+            byte[] b = Encoding.UTF8.GetBytes("กกก\nรหัสผ่าน abc\nเข้าเกม\n");
+            File.WriteAllBytes(log, b);
+            Assert.Equal("กก\n[ซ่อนบรรทัด]\nเข้าเกม\n", Report.Tail(log, b.Length - 1));
+        }
+
         [Fact]
         public void TesterBaseIsHonouredOnlyOnLoopback()
         {

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
@@ -60,6 +61,27 @@ public class PvpTests : IDisposable
         // the GM test port is not a main-server start
         Assert.Null(Pvp.StartGame(dir, Path.Combine(dir, "3KGame.exe"), "main", "tok123", out err));
         Assert.Contains("Port 32010", err);
+    }
+
+    // QuavoRia's Yaksa card: a web launch sets K3PATH=web, a direct one drops the launcher's own.
+    [Fact]
+    public void Yaksa_start_sets_K3PATH_only_for_a_web_launch()
+    {
+        Ini(34010);
+        File.WriteAllText(Path.Combine(dir, YaksaStarter.MARK), "");
+        var started = new List<ProcessStartInfo>();
+        var old = YaksaStarter.Spawn;
+        YaksaStarter.Spawn = psi => { started.Add(psi); return Process.GetCurrentProcess(); };
+        try
+        {
+            string err;
+            Assert.True(new YaksaStarter(null).Start(dir, "t", true, out err));
+            Environment.SetEnvironmentVariable("K3PATH", "web");
+            Assert.True(new YaksaStarter(null).Start(dir, "t", false, out err));
+        }
+        finally { YaksaStarter.Spawn = old; Environment.SetEnvironmentVariable("K3PATH", null); }
+        Assert.Equal("web", started[0].EnvironmentVariables["K3PATH"]);
+        Assert.Null(started[1].EnvironmentVariables["K3PATH"]);
     }
 
     [Fact]
