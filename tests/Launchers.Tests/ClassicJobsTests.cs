@@ -30,7 +30,7 @@ public class ClassicJobsTests : IDisposable
     public ClassicJobsTests()
     {
         game = Dir("game"); srv = Dir("srv");
-        File.Copy(StartupTests.Find("001_PelraLio/bin/Debug/net48/3K-Classic.exe"), At("3K-Classic.exe"));
+        File.Copy(StartupTests.Find("PelraLio/bin/Debug/net48/3K-Classic.exe"), At("3K-Classic.exe"));
         File.Copy(StartupTests.Find("stubs/3KGame/bin/Debug/net48/3KGame.exe"), At("3KGame.exe"));
         File.WriteAllText(At("launcher.ini"), "classic=1\r\n");
         File.WriteAllText(Path.Combine(srv, "gm_accounts.txt"), "gm_owner:secret1\n");

@@ -18,7 +18,7 @@ public class ClassicWindowTests : IDisposable
     public ClassicWindowTests()
     {
         Directory.CreateDirectory(dir);
-        File.Copy(StartupTests.Find("001_PelraLio/bin/Debug/net48/3K-Classic.exe"), Path.Combine(dir, "3K-Classic.exe"));
+        File.Copy(StartupTests.Find("PelraLio/bin/Debug/net48/3K-Classic.exe"), Path.Combine(dir, "3K-Classic.exe"));
         File.WriteAllText(Path.Combine(dir, "launcher.ini"), "classic=1\r\n");
     }
     public void Dispose() { try { Directory.Delete(dir, true); } catch { } }

@@ -30,7 +30,7 @@ public class PvpTests : IDisposable
     {
         // 3K-Classic.exe as a user's folder holds it: --start-test=pvp starts the game, then its own
         // --pvp-watch= copy restores server.ini once the game has gone.
-        File.Copy(StartupTests.Find("001_PelraLio/bin/Debug/net48/3K-Classic.exe"), Path.Combine(dir, "3K-Classic.exe"));
+        File.Copy(StartupTests.Find("PelraLio/bin/Debug/net48/3K-Classic.exe"), Path.Combine(dir, "3K-Classic.exe"));
         var p = Process.Start(new ProcessStartInfo("mono", "3K-Classic.exe --start-test=pvp") { WorkingDirectory = dir, UseShellExecute = false });
         Assert.True(p.WaitForExit(60000));
         Assert.Equal(0, p.ExitCode);

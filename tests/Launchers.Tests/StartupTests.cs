@@ -21,7 +21,7 @@ public sealed class StartupBuilds : IDisposable
 
     public StartupBuilds()
     {
-        string proj = StartupTests.Find("002_QuavoRia/QuavoRia.csproj");
+        string proj = StartupTests.Find("QuavoRia/QuavoRia.csproj");
         Parallel.ForEach(new[] { 4, 5 }, b =>
         {
             var si = new ProcessStartInfo("dotnet", "build \"" + proj + "\" --no-restore -nologo -v q -nodeReuse:false -p:UseSharedCompilation=false -p:Version=1.0.0." + b
