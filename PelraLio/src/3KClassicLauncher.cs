@@ -105,7 +105,7 @@ internal static class GmTestFolder {
     }
 
     public class NotGameException : Exception { public string Dir; public NotGameException(string d) : base("ไม่พบไฟล์เกมในโฟลเดอร์\n  " + d + "\n(ต้องมี SOLData.pak หรือ 3KGame.exe + ไฟล์ .pak)") { Dir = d; } }
-    public class NoWriteException : Exception { public NoWriteException(string a, string b) : base("สร้างโฟลเดอร์ทดสอบไม่ได้ (ไม่มีสิทธิ์เขียน)\n  " + a + "\n  " + b) { } }
+    public class NoWriteException : Exception { public NoWriteException(string dir, string fallback) : base("สร้างโฟลเดอร์ทดสอบไม่ได้ (ไม่มีสิทธิ์เขียน)\n  " + dir + "\n  " + fallback) { } }
 
     static bool Writable(string dir) {
         // Creates the folder as a side effect, even when the write then fails.
@@ -124,10 +124,10 @@ internal static class GmTestFolder {
     public static bool LauncherRunningIn(string dir) {
         foreach (string name in new[] { "3K-Classic", "3KGame" })
             foreach (Process p in Process.GetProcessesByName(name)) {
-                string srcPath = null; try { srcPath = p.MainModule.FileName; } catch { }
+                string exePath = null; try { exePath = p.MainModule.FileName; } catch { }
                 // The trailing backslash stops "C:\Game" from matching "C:\Game2\...". Processes
                 // whose module path can't be read are ignored.
-                if (srcPath != null && srcPath.StartsWith(dir.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)) return true;
+                if (exePath != null && exePath.StartsWith(dir.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)) return true;
             }
         return false;
     }
