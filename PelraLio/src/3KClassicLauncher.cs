@@ -183,9 +183,9 @@ internal static class GmTestFolder {
         }
 
         string exeDst = Path.Combine(dir, "3K-Classic.exe");
-        // A launcher already in the test folder is replaced when its embedded version is below 30
+        // A launcher already in the test folder is replaced when its embedded version is below VERSION
         // or unreadable (0).
-        if (!File.Exists(exeDst) || LauncherVersion(exeDst) < 30) copies.Add(new KeyValuePair<string, string>(exe, exeDst));
+        if (!File.Exists(exeDst) || LauncherVersion(exeDst) < Program.VERSION) copies.Add(new KeyValuePair<string, string>(exe, exeDst));
 
         // The total is computed only after the link loop and the exe check, so failed links and
         // the launcher are counted.
