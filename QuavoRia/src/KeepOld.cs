@@ -91,9 +91,9 @@ namespace QuavoRia
                 // Swaps the trailing launcher/ for KEEP_DIR, so a base ending in /3k/launcher/
                 // gives /3k/launcher_keep/. Any other shape, or an exception, gives "", which
                 // callers treat as no keep channel.
-                string og = new EngineCore(Profiles.Classic(), "").DefaultBase;
-                if (!og.EndsWith("/launcher/", StringComparison.OrdinalIgnoreCase)) return "";
-                return og.Substring(0, og.Length - "launcher/".Length) + KEEP_DIR;
+                string defaultBase = new EngineCore(Profiles.Classic(), "").DefaultBase;
+                if (!defaultBase.EndsWith("/launcher/", StringComparison.OrdinalIgnoreCase)) return "";
+                return defaultBase.Substring(0, defaultBase.Length - "launcher/".Length) + KEEP_DIR;
             }
             catch { return ""; }
         }
