@@ -122,7 +122,7 @@ namespace QuavoRia
                     return "the keep channel's manifest is not a manifest";
                 Dictionary<string, object> lo = Json.Get(m, "launcher") as Dictionary<string, object>;
                 // A manifest without a launcher object passes.
-                if (lo != null && Json.Num(lo, "version") > (double)OLD_VERSION)
+                if (lo != null && Json.Num(lo, "version") > OLD_VERSION)
                     return "the keep channel offers launcher version " + Json.Num(lo, "version")
                         + " (the old launcher would update itself)";
                 return null; // a keep manifest
