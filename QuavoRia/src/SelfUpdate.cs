@@ -144,8 +144,7 @@ namespace QuavoRia
         static SelfUpdate.Info Parse(string json)
         {
             // A UTF-8 byte order mark is removed before parsing.
-            object root = Json.Parse(json.Trim().TrimStart('\uFEFF'));
-            Dictionary<string, object> o = root as Dictionary<string, object>;
+            Dictionary<string, object> o = Json.Parse(json.Trim().TrimStart('\uFEFF')) as Dictionary<string, object>;
             if (o == null) return null;
             Dictionary<string, object> nested = Json.Get(o, "launcher3k") as Dictionary<string, object>;
             if (nested != null) o = nested;                             // tolerate the {"launcher3k":{...}} form
