@@ -660,8 +660,8 @@ namespace QuavoRia
                 if (m != null) { DeleteQuiet(MarkPath(self)); if (m.To == OwnBuild) Say("build " + OwnBuild + " confirmed (its window is up)"); }
 
                 string list = cfg.Get("entry.classic", "");
-                string rel = cfg.Get("entry.refresh", "");
-                if (rel.Length > 0) list = list.Length == 0 ? rel : list + "|" + rel;
+                string refresh = cfg.Get("entry.refresh", "");
+                if (refresh.Length > 0) list = list.Length == 0 ? refresh : list + "|" + refresh;
                 if (list.Length == 0) return;
                 new Thread(delegate ()
                 {
@@ -677,7 +677,7 @@ namespace QuavoRia
         static void RefreshEntries(string list)
         {
             string self = K3.SelfExe;
-            string src = null;
+            string selfSha = null;
             foreach (string p in list.Split('|'))
             {
                 try
@@ -689,11 +689,11 @@ namespace QuavoRia
                     if (b <= 0 || b >= OwnBuild) continue;
                     // The hash of this file is computed once, and only when an entry needs
                     // replacing.
-                    if (src == null) src = Sha256(self);
+                    if (selfSha == null) selfSha = Sha256(self);
                     string fresh = p + ".k3new", old = p + ".k3old";
                     DeleteQuiet(fresh); File.Copy(self, fresh, true);
                     // The copy is used only when its hash matches this file.
-                    if (Sha256(fresh) != src) { DeleteQuiet(fresh); continue; }
+                    if (Sha256(fresh) != selfSha) { DeleteQuiet(fresh); continue; }
                     DeleteQuiet(old);
                     // If an old .k3old cannot be deleted, this entry is left alone rather than
                     // overwritten.
