@@ -236,7 +236,7 @@ namespace PelraLio
                 g.FillRectangle(b, 158, 474, 662, 1);
             }
 
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < ROWS; i++)
             {
                 int y = ROW_Y + i * ROW_H;
                 if (i > 0) using (var p = new Pen(Color.FromArgb(40, 120, 140, 170))) g.DrawLine(p, ROW_X0, y, ROW_X1, y);

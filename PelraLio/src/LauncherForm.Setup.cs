@@ -422,13 +422,13 @@ namespace PelraLio
         {
             // These flags match those in Outlined, so the measured width equals the drawn width.
             return TextRenderer.MeasureText(g, s, f, Size.Empty,
-                TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding).Width;
+                TF).Width;
         }
 
         // Text with a one-pixel edge drawn around it.
         static void Outlined(Graphics g, string s, Font f, Rectangle r, Color fill, Color edge, TextFormatFlags fl)
         {
-            TextFormatFlags flags = fl | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding;
+            TextFormatFlags flags = fl | TF;
             // Four neighbours plus one down-right offset form the edge. The fill is drawn last, on
             // top.
             Point[] offsets = { new Point(-1, 0), new Point(1, 0), new Point(0, -1), new Point(0, 1), new Point(1, 1) };
