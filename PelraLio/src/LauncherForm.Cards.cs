@@ -111,17 +111,17 @@ namespace PelraLio
             if (sel) Tick(g, r.X + r.Width / 2 - TW(g, txt, fSel) / 2 - 20, r.Y + r.Height / 2 - 6, Color.FromArgb(90, 40, 0), 2.4f);
         }
 
-        void DrawPill(Graphics g, Rectangle r, Color iconCol, string a, Color ac, string b, Color bc, string c)
+        void DrawPill(Graphics g, Rectangle r, Color iconCol, string label, Color labelCol, string count, Color countCol, string tail)
         {
-            int wA = TW(g, a, fPill), wB = b == null ? 0 : TW(g, b, fCount), wC = c == null ? 0 : TW(g, c, fPill);
-            int total = 20 + wA + (b != null ? 8 + wB : 0) + (c != null ? 8 + wC : 0);
+            int labelW = TW(g, label, fPill), countW = count == null ? 0 : TW(g, count, fCount), tailW = tail == null ? 0 : TW(g, tail, fPill);
+            int total = 20 + labelW + (count != null ? 8 + countW : 0) + (tail != null ? 8 + tailW : 0);
             int x = r.X + (r.Width - total) / 2, y = r.Y + r.Height / 2;
             StatusDot(g, x + 6, y, iconCol);
             x += 20;
-            TextRenderer.DrawText(g, a, fPill, new Rectangle(x, r.Y, wA + 2, r.Height), ac, TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
-            x += wA + 8;
-            if (b != null) { Outlined(g, b, fCount, new Rectangle(x, r.Y, wB + 2, r.Height), bc, Color.FromArgb(0, 40, 0), TextFormatFlags.VerticalCenter); x += wB + 8; }
-            if (c != null) TextRenderer.DrawText(g, c, fPill, new Rectangle(x, r.Y, wC + 2, r.Height), Cream, TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
+            TextRenderer.DrawText(g, label, fPill, new Rectangle(x, r.Y, labelW + 2, r.Height), labelCol, TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
+            x += labelW + 8;
+            if (count != null) { Outlined(g, count, fCount, new Rectangle(x, r.Y, countW + 2, r.Height), countCol, Color.FromArgb(0, 40, 0), TextFormatFlags.VerticalCenter); x += countW + 8; }
+            if (tail != null) TextRenderer.DrawText(g, tail, fPill, new Rectangle(x, r.Y, tailW + 2, r.Height), Cream, TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
         }
 
         static void Tick(Graphics g, int x, int y, Color c, float w)
