@@ -97,25 +97,25 @@ public partial class LauncherForm : Form {
         int splitX = fill > 0 ? f.X + (int)Math.Round(f.Width * fill) : f.X;
         // This must stay in step with the red-fill condition above, or the text over the red fill
         // gets the colour meant for gold.
-        bool darkOnFill = barMode == BarMode.Error ||
+        bool redFill = barMode == BarMode.Error ||
                           (barMode == BarMode.Ready && serverOn == false);
         var st2 = g.Save();                               // contrast-swap the text over the fill edge
         g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
-        Color darkC = darkOnFill ? Color.FromArgb(255, 236, 226) : Color.FromArgb(60, 24, 0);
-        Color lightC = statusColor == ErrorText ? Color.FromArgb(255, 150, 125) : Color.FromArgb(250, 238, 214);
+        Color onFillC = redFill ? Color.FromArgb(255, 236, 226) : Color.FromArgb(60, 24, 0);
+        Color offFillC = statusColor == ErrorText ? Color.FromArgb(255, 150, 125) : Color.FromArgb(250, 238, 214);
         using (StringFormat sf = new StringFormat(StringFormatFlags.NoWrap) {
                    LineAlignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter }) {
-            using (SolidBrush SB1 = new SolidBrush(darkC)) using (SolidBrush SB2 = new SolidBrush(lightC)) {
+            using (SolidBrush onFill = new SolidBrush(onFillC)) using (SolidBrush offFill = new SolidBrush(offFillC)) {
                 RectangleF tr = new RectangleF(textBox.X, textBox.Y + 1, textBox.Width, textBox.Height);
                 RectangleF pr = new RectangleF(pctBox.X - 4, pctBox.Y + 1, pctBox.Width + 8, pctBox.Height);
                 // The text is drawn twice under complementary clips, so each glyph changes colour
                 // exactly at the fill edge. splitX must use the same rounding as seg.
                 g.SetClip(Rectangle.FromLTRB(BAR.X, BAR.Y, splitX, BAR.Bottom));
-                g.DrawString(statusText, fBarBig, SB1, tr, sf);
-                if (pw > 0) g.DrawString(pct, fBarBig, SB1, pr, sf);
+                g.DrawString(statusText, fBarBig, onFill, tr, sf);
+                if (pw > 0) g.DrawString(pct, fBarBig, onFill, pr, sf);
                 g.SetClip(Rectangle.FromLTRB(splitX, BAR.Y, BAR.Right, BAR.Bottom));
-                g.DrawString(statusText, fBarBig, SB2, tr, sf);
-                if (pw > 0) g.DrawString(pct, fBarBig, SB2, pr, sf);
+                g.DrawString(statusText, fBarBig, offFill, tr, sf);
+                if (pw > 0) g.DrawString(pct, fBarBig, offFill, pr, sf);
             }
         }
         // This also undoes the clip and the text hint set above.
@@ -198,7 +198,7 @@ public partial class LauncherForm : Form {
         foreach (var kv in new KeyValuePair<string, Rectangle>[] { new KeyValuePair<string, Rectangle>("min", MINB), new KeyValuePair<string, Rectangle>("close", CLOSEB) }) {
             var r = kv.Value;
             bool hov = hot == kv.Key;
-            SmoothingMode smNone = g.SmoothingMode;
+            SmoothingMode smOld = g.SmoothingMode;
             g.SmoothingMode = SmoothingMode.None;
             // The ellipse is one pixel smaller, so the rim stays inside r.
             var ered = new RectangleF(r.X, r.Y, r.Width - 1, r.Height - 1);
@@ -214,7 +214,7 @@ public partial class LauncherForm : Form {
                 if (kv.Key == "close") { g.DrawLine(p, cx - 4, cy - 4, cx + 4, cy + 4); g.DrawLine(p, cx + 4, cy - 4, cx - 4, cy + 4); }
                 else { g.DrawLine(p, cx - 5, cy + 1, cx + 5, cy + 1); }
             }
-            g.SmoothingMode = smNone;
+            g.SmoothingMode = smOld;
         }
     }
 
