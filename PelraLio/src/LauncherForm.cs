@@ -535,17 +535,17 @@ namespace PelraLio
                         new Color[] { Color.FromArgb(255, 252, 228), Color.FromArgb(255, 226, 128), Color.FromArgb(240, 166, 44), Color.FromArgb(156, 84, 14) },
                         Color.FromArgb(40, 18, 4), 4f, Color.FromArgb(170, 255, 176, 60));
                     WordRow(g, new string[] { "ดั้งเดิม", "สายเล่นยาว", "บรรยากาศคลาสสิก" }, new Color[] { Color.FromArgb(255, 222, 90), Cream, Cream }, fSub, 311, 328);
-                    bool pU = PvpUsable();
-                    bool pA = false;
+                    bool pvpUsable = PvpUsable();
+                    bool artDrawn = false;
                     // DrawPvpArt reports whether it drew. When it did, the text title and taglines
                     // are skipped.
-                    Guard("pvpart", delegate { pA = DrawPvpArt(g); });
+                    Guard("pvpart", delegate { artDrawn = DrawPvpArt(g); });
                     // The PvP card is darkened when PvP is not usable.
-                    if (!pU) using (LinearGradientBrush shade = new LinearGradientBrush(new Rectangle(512, 197, 320, 244), Color.FromArgb(70, 8, 2, 2), Color.FromArgb(120, 8, 2, 2), LinearGradientMode.Vertical)) g.FillRectangle(shade, Rectangle.FromLTRB(512, 197, 831, 440));
-                    if (!pA) Fancy(g, "3KINGDOMES-PVP", 40f, new PointF(671f, 302f), 296f,
+                    if (!pvpUsable) using (LinearGradientBrush shade = new LinearGradientBrush(new Rectangle(512, 197, 320, 244), Color.FromArgb(70, 8, 2, 2), Color.FromArgb(120, 8, 2, 2), LinearGradientMode.Vertical)) g.FillRectangle(shade, Rectangle.FromLTRB(512, 197, 831, 440));
+                    if (!artDrawn) Fancy(g, "3KINGDOMES-PVP", 40f, new PointF(671f, 302f), 296f,
                         new Color[] { Color.FromArgb(255, 252, 230), Color.FromArgb(255, 218, 120), Color.FromArgb(238, 96, 44), Color.FromArgb(140, 16, 10) },
-                        Color.FromArgb(46, 4, 4), 4f, pU ? Color.FromArgb(190, 255, 120, 40) : Color.FromArgb(150, 255, 60, 30));
-                    if (!pA) WordRow(g, new string[] { "เซิร์ฟ PVP", "สงครามเดือด", "ใครคือผู้ชนะ" },
+                        Color.FromArgb(46, 4, 4), 4f, pvpUsable ? Color.FromArgb(190, 255, 120, 40) : Color.FromArgb(150, 255, 60, 30));
+                    if (!artDrawn) WordRow(g, new string[] { "เซิร์ฟ PVP", "สงครามเดือด", "ใครคือผู้ชนะ" },
                         new Color[] { Color.FromArgb(255, 222, 90), Cream, Cream }, fSub, 671, 328);
                 };
                 Guard("titles", f);
