@@ -525,11 +525,10 @@ namespace PelraLio
         {
             // flat becomes the base layer itself, so titles drawn here appear in every CopyBase.
             baseLayer = flat;
-            Action f = null;
             using (Graphics g = Graphics.FromImage(baseLayer))
             {
                 g.TextRenderingHint = TextRenderingHint.ClearTypeGridFit;
-                if (f == null) f = delegate
+                Guard("titles", delegate
                 {
                     Fancy(g, "เซิฟคลาสสิก", 40f, new PointF(311f, 302f), 300f,
                         new Color[] { Color.FromArgb(255, 252, 228), Color.FromArgb(255, 226, 128), Color.FromArgb(240, 166, 44), Color.FromArgb(156, 84, 14) },
@@ -547,8 +546,7 @@ namespace PelraLio
                         Color.FromArgb(46, 4, 4), 4f, pvpUsable ? Color.FromArgb(190, 255, 120, 40) : Color.FromArgb(150, 255, 60, 30));
                     if (!artDrawn) WordRow(g, new string[] { "เซิร์ฟ PVP", "สงครามเดือด", "ใครคือผู้ชนะ" },
                         new Color[] { Color.FromArgb(255, 222, 90), Cream, Cream }, fSub, 671, 328);
-                };
-                Guard("titles", f);
+                });
             }
         }
     }
