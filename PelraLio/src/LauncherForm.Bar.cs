@@ -70,14 +70,14 @@ public partial class LauncherForm : Form {
         }
         // working-state sweep highlight over the unfilled part (row-scanning feel)
         if (ShowSweep()) {
-            // The band is ROW_X0 wide and ends at sweep. It is clamped to the bar, and skipped
+            // The band is 160 px wide and ends at sweep. It is clamped to the bar, and skipped
             // when it lies wholly off either end. The brush below uses the unclamped band, so the
             // taper keeps its shape when cut.
-            int x0 = Math.Max(0, sweep - ROW_X0), x1 = Math.Min(f.Width, sweep);
+            int x0 = Math.Max(0, sweep - 160), x1 = Math.Min(f.Width, sweep);
             if (x1 > x0) {
                 Rectangle sw = new Rectangle(f.X + x0, f.Y, x1 - x0, f.Height);
                 using (LinearGradientBrush lb = new LinearGradientBrush(
-                           new Rectangle(f.X + sweep - ROW_X0, f.Y, ROW_X0, f.Height),
+                           new Rectangle(f.X + sweep - 160, f.Y, 160, f.Height),
                            Color.FromArgb(0, 255, 200, 90), Color.FromArgb(170, 255, 210, 110), LinearGradientMode.Horizontal)) {
                     lb.SetBlendTriangularShape(0.6f);
                     g.FillRectangle(lb, sw);
@@ -90,9 +90,9 @@ public partial class LauncherForm : Form {
             ? (100 * Math.Max(0, Math.Min(1, progress))).ToString("0") + "%" + (speedText.Length > 0 ? "   " + speedText : "")
             : "";
         int pw = pct.Length == 0 ? 0 : TW(g, pct, fBarBig);
-        // The status text gives up the percent width plus ROW_H, so it ends in an ellipsis instead
+        // The status text gives up the percent width plus 14 px, so it ends in an ellipsis instead
         // of running into the percentage.
-        Rectangle textBox = new Rectangle(BAR.X + 12, BAR.Y, BAR.Width - 24 - (pw > 0 ? pw + ROW_H : 0), BAR.Height);
+        Rectangle textBox = new Rectangle(BAR.X + 12, BAR.Y, BAR.Width - 24 - (pw > 0 ? pw + 14 : 0), BAR.Height);
         Rectangle pctBox = new Rectangle(BAR.Right - 12 - pw, BAR.Y, pw + 2, BAR.Height);
         int splitX = fill > 0 ? f.X + (int)Math.Round(f.Width * fill) : f.X;
         // This must stay in step with the red-fill condition above, or the text over the red fill

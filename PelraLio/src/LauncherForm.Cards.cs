@@ -37,7 +37,7 @@ namespace PelraLio
         // 6-point hexagon plate inside the given bounds
         static GraphicsPath Hex(Rectangle r)
         {
-            int dx = Math.Min(ROW_H, r.Height / 2);
+            int dx = Math.Min(14, r.Height / 2);
             var gp = new GraphicsPath();
             gp.AddPolygon(new[] {
                 new Point(r.X + dx, r.Y + 3), new Point(r.Right - dx, r.Y + 3),
@@ -62,7 +62,7 @@ namespace PelraLio
             using (var solid = new SolidBrush(c))
             {
                 g.FillEllipse(solid, x + 3, y + 2, 8, 8);
-                g.FillPie(solid, x, y + 11, ROW_H, 12, 180, 180);
+                g.FillPie(solid, x, y + 11, 14, 12, 180, 180);
             }
             g.SmoothingMode = sm;
         }
@@ -140,7 +140,7 @@ namespace PelraLio
             g.SmoothingMode = SmoothingMode.AntiAlias;
             using (var gp = new GraphicsPath())
             {
-                int d = Math.Min(ROW_H, r.Height / 2);
+                int d = Math.Min(14, r.Height / 2);
                 gp.AddPolygon(new[] { new Point(r.X + d, r.Y + 3), new Point(r.Right - d, r.Y + 3),
                     new Point(r.Right - 2, r.Y + r.Height / 2), new Point(r.Right - d, r.Bottom - 3),
                     new Point(r.X + d, r.Bottom - 3), new Point(r.X + 2, r.Y + r.Height / 2) });
@@ -255,7 +255,7 @@ namespace PelraLio
 
                 string d = string.IsNullOrEmpty(news[i].date) ? "" : "[ " + news[i].date + " ]";
                 int dateW = TW(g, d, fNews) + 2;
-                TextRenderer.DrawText(g, news[i].title ?? "", fNews, new Rectangle(ROW_X0 + 20, y, 638 - dateW - ROW_H, ROW_H), cc, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
+                TextRenderer.DrawText(g, news[i].title ?? "", fNews, new Rectangle(ROW_X0 + 20, y, 638 - dateW - 14, ROW_H), cc, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
                 if (d.Length > 0) TextRenderer.DrawText(g, d, fNews, new Rectangle(ROW_X1 - dateW, y, dateW + 2, ROW_H), i == hoverRow ? NewsHover : DateText, TextFormatFlags.NoPrefix | TextFormatFlags.Right | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
             }
         }

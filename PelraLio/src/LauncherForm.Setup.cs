@@ -526,7 +526,7 @@ namespace PelraLio
 
         static void WordRow(Graphics g, string[] words, Color[] cols, Font f, int cx, int y)
         {
-            int gap = ROW_H;
+            int gap = 14;
             // Starting at -gap gives n words n-1 gaps. Widths 40 and 60 total 100 + gap.
             int total = -gap; foreach (string w in words) total += TW(g, w, f) + gap;
             int x = cx - total / 2;
