@@ -173,14 +173,14 @@ namespace PelraLio
             g.SmoothingMode = SmoothingMode.AntiAlias;
             g.SetClip(Rectangle.FromLTRB(512, 197, 831, 440));
             g.TranslateTransform(786, 236); g.RotateTransform(40);
-            var eb = new Rectangle(-80, -12, 160, 24);
-            using (var b = new LinearGradientBrush(eb, Color.FromArgb(235, 200, 40, 30), Color.FromArgb(235, 110, 10, 8), LinearGradientMode.Vertical))
-                g.FillRectangle(b, eb);
-            using (var p2 = new Pen(Gold, 1.5f)) { g.DrawLine(p2, eb.X, eb.Y + 1, eb.Right, eb.Y + 1); g.DrawLine(p2, eb.X, eb.Bottom - 2, eb.Right, eb.Bottom - 2); }
+            var ribbon = new Rectangle(-80, -12, 160, 24);
+            using (var b = new LinearGradientBrush(ribbon, Color.FromArgb(235, 200, 40, 30), Color.FromArgb(235, 110, 10, 8), LinearGradientMode.Vertical))
+                g.FillRectangle(b, ribbon);
+            using (var p2 = new Pen(Gold, 1.5f)) { g.DrawLine(p2, ribbon.X, ribbon.Y + 1, ribbon.Right, ribbon.Y + 1); g.DrawLine(p2, ribbon.X, ribbon.Bottom - 2, ribbon.Right, ribbon.Bottom - 2); }
             g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
             using (var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center })
             using (var b = new SolidBrush(Color.FromArgb(255, 240, 200)))
-                g.DrawString("รอเปิด", fBtn, b, new RectangleF(eb.X, eb.Y + 1, eb.Width, eb.Height), sf);
+                g.DrawString("รอเปิด", fBtn, b, new RectangleF(ribbon.X, ribbon.Y + 1, ribbon.Width, ribbon.Height), sf);
             g.Restore(state);
         }
 
@@ -278,33 +278,33 @@ namespace PelraLio
         // amber "GM only" chip ------------------------------------------------
         void DrawGmChip(Graphics g)
         {
-            var b = GMCHIP;
+            var chip = GMCHIP;
             bool h = hot == "gm";
             var sm = g.SmoothingMode;
             g.SmoothingMode = SmoothingMode.AntiAlias;
-            using (var gp = RoundRect(new RectangleF(b.X + 0.5f, b.Y + 0.5f, b.Width - 1, b.Height - 1), 6))
+            using (var gp = RoundRect(new RectangleF(chip.X + 0.5f, chip.Y + 0.5f, chip.Width - 1, chip.Height - 1), 6))
             {
-                using (var br = new LinearGradientBrush(b, testSrv ? Color.FromArgb(190, 40, 26) : Color.FromArgb(54, 30, 26), testSrv ? Color.FromArgb(100, 10, 6) : Color.FromArgb(26, 14, 12), LinearGradientMode.Vertical))
+                using (var br = new LinearGradientBrush(chip, testSrv ? Color.FromArgb(190, 40, 26) : Color.FromArgb(54, 30, 26), testSrv ? Color.FromArgb(100, 10, 6) : Color.FromArgb(26, 14, 12), LinearGradientMode.Vertical))
                     g.FillPath(br, gp);
                 using (var p = new Pen(h ? Color.FromArgb(255, 230, 150) : Color.FromArgb(214, 168, 80), testSrv ? 1.6f : 1f))
                     g.DrawPath(p, gp);
             }
             g.SmoothingMode = sm;
 
-            var box = new Rectangle(b.X + 6, b.Y + 3, 11, 11);
+            var box = new Rectangle(chip.X + 6, chip.Y + 3, 11, 11);
             Box(g, box, testSrv, Color.FromArgb(214, 168, 80));
             string st = testOn == null ? "กำลังตรวจ..." : (testOn == true ? (testWeb ? "ออนไลน์ (ผ่านเว็บ)" : "ออนไลน์") : "ปิดอยู่");
             Color ac = testOn == null ? Grey : (testOn == true ? OnText : OffText);
             const string lbl = "เซิฟทดสอบ (GM)";
             int lw = TW(g, lbl, fBar);
-            TextRenderer.DrawText(g, lbl, fBar, new Rectangle(box.Right + 6, b.Y, lw + 2, b.Height), Cream, TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
+            TextRenderer.DrawText(g, lbl, fBar, new Rectangle(box.Right + 6, chip.Y, lw + 2, chip.Height), Cream, TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
             using (var sb = new SolidBrush(ac))
             {
                 g.SmoothingMode = SmoothingMode.AntiAlias;
-                g.FillEllipse(sb, box.Right + 14 + lw, b.Y + 6, 6, 6);
+                g.FillEllipse(sb, box.Right + 14 + lw, chip.Y + 6, 6, 6);
                 g.SmoothingMode = sm;
             }
-            TextRenderer.DrawText(g, st, fBar, new Rectangle(box.Right + 24 + lw, b.Y, b.Right - (box.Right + 24 + lw) - 4, b.Height), ac, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
+            TextRenderer.DrawText(g, st, fBar, new Rectangle(box.Right + 24 + lw, chip.Y, chip.Right - (box.Right + 24 + lw) - 4, chip.Height), ac, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
         }
     }
 }
