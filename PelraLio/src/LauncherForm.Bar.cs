@@ -89,7 +89,7 @@ public partial class LauncherForm : Form {
         string pct = barMode == BarMode.Progress
             ? (100 * Math.Max(0, Math.Min(1, progress))).ToString("0") + "%" + (speedText.Length > 0 ? "   " + speedText : "")
             : "";
-        int pw = pct.Length == 0 ? 0 : TW(g, pct, fBarBig);
+        int pw = pct.Length == 0 ? 0 : TextWidth(g, pct, fBarBig);
         // The status text gives up the percent width plus 14 px, so it ends in an ellipsis instead
         // of running into the percentage.
         Rectangle textBox = new Rectangle(BAR.X + 12, BAR.Y, BAR.Width - 24 - (pw > 0 ? pw + 14 : 0), BAR.Height);

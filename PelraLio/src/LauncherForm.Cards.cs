@@ -27,11 +27,11 @@ namespace PelraLio
                         g.DrawPath(p, gp);
                 }
                 g.SmoothingMode = sm;
-                Shine(g, r, Color.FromArgb(46, 255, 240, 200));
+                TintPlate(g, r, Color.FromArgb(46, 255, 240, 200));
             }
             // pressed: darken the whole plate
             if (down)
-                Shine(g, r, Color.FromArgb(70, 0, 0, 0));
+                TintPlate(g, r, Color.FromArgb(70, 0, 0, 0));
         }
 
         // 6-point hexagon plate inside the given bounds
@@ -108,12 +108,12 @@ namespace PelraLio
             var r = SEL1; if (down) r.Offset(1, 1);
             string txt = sel ? "เลือกอยู่" : "เลือกเซิฟ";
             Outlined(g, txt, fSel, r, Color.FromArgb(255, 248, 226), Color.FromArgb(92, 40, 0), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
-            if (sel) Tick(g, r.X + r.Width / 2 - TW(g, txt, fSel) / 2 - 20, r.Y + r.Height / 2 - 6, Color.FromArgb(90, 40, 0), 2.4f);
+            if (sel) CheckMark(g, r.X + r.Width / 2 - TextWidth(g, txt, fSel) / 2 - 20, r.Y + r.Height / 2 - 6, Color.FromArgb(90, 40, 0), 2.4f);
         }
 
         void DrawPill(Graphics g, Rectangle r, Color iconCol, string label, Color labelCol, string count, Color countCol, string tail)
         {
-            int labelW = TW(g, label, fPill), countW = count == null ? 0 : TW(g, count, fCount), tailW = tail == null ? 0 : TW(g, tail, fPill);
+            int labelW = TextWidth(g, label, fPill), countW = count == null ? 0 : TextWidth(g, count, fCount), tailW = tail == null ? 0 : TextWidth(g, tail, fPill);
             int total = 20 + labelW + (count != null ? 8 + countW : 0) + (tail != null ? 8 + tailW : 0);
             int x = r.X + (r.Width - total) / 2, y = r.Y + r.Height / 2;
             StatusDot(g, x + 6, y, iconCol);
@@ -124,7 +124,7 @@ namespace PelraLio
             if (tail != null) TextRenderer.DrawText(g, tail, fPill, new Rectangle(x, r.Y, tailW + 2, r.Height), Cream, TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
         }
 
-        static void Tick(Graphics g, int x, int y, Color c, float w)
+        static void CheckMark(Graphics g, int x, int y, Color c, float w)
         {
             var sm = g.SmoothingMode;
             g.SmoothingMode = SmoothingMode.AntiAlias;
@@ -134,7 +134,7 @@ namespace PelraLio
         }
 
         // fills the hexagon plate with a translucent tint
-        static void Shine(Graphics g, Rectangle r, Color c)
+        static void TintPlate(Graphics g, Rectangle r, Color c)
         {
             var sm = g.SmoothingMode;
             g.SmoothingMode = SmoothingMode.AntiAlias;
@@ -152,7 +152,7 @@ namespace PelraLio
         void DrawPvpCard(Graphics g)
         {
             if (PvpUsable()) { DrawPvpOpen(g); return; }
-            int tw = TW(g, "รอเปิด", fPill);
+            int tw = TextWidth(g, "รอเปิด", fPill);
             int x = PILL2.X + (PILL2.Width - (tw + 26)) / 2, y = PILL2.Y + PILL2.Height / 2;
             var sm0 = g.SmoothingMode;
             g.SmoothingMode = SmoothingMode.AntiAlias;
@@ -165,7 +165,7 @@ namespace PelraLio
             g.SmoothingMode = sm0;
             TextRenderer.DrawText(g, "รอเปิด", fPill, new Rectangle(x + 26, PILL2.Y, tw + 2, PILL2.Height), Gold, TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
 
-            Shine(g, SEL2, Color.FromArgb(120, 30, 20, 20));
+            TintPlate(g, SEL2, Color.FromArgb(120, 30, 20, 20));
             Outlined(g, "ติดตามเร็วๆ นี้", fSel, SEL2, Color.FromArgb(235, 215, 205), Color.FromArgb(60, 8, 6), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
 
             // tilted ribbon, clipped to the card area
@@ -205,7 +205,7 @@ namespace PelraLio
             var r = SEL2; if (selDown) r.Offset(1, 1);
             string txt = sel ? "เลือกอยู่" : "เลือกเซิฟ";
             Outlined(g, txt, fSel, r, Color.FromArgb(255, 248, 226), Color.FromArgb(92, 12, 0), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
-            if (sel) Tick(g, r.X + r.Width / 2 - TW(g, txt, fSel) / 2 - 20, r.Y + r.Height / 2 - 6, Color.FromArgb(255, 226, 150), 2.4f);
+            if (sel) CheckMark(g, r.X + r.Width / 2 - TextWidth(g, txt, fSel) / 2 - 20, r.Y + r.Height / 2 - 6, Color.FromArgb(255, 226, 150), 2.4f);
         }
 
         // ================================================================ news
@@ -254,7 +254,7 @@ namespace PelraLio
                 g.SmoothingMode = sm;
 
                 string d = string.IsNullOrEmpty(news[i].date) ? "" : "[ " + news[i].date + " ]";
-                int dateW = TW(g, d, fNews) + 2;
+                int dateW = TextWidth(g, d, fNews) + 2;
                 TextRenderer.DrawText(g, news[i].title ?? "", fNews, new Rectangle(ROW_X0 + 20, y, 638 - dateW - 14, ROW_H), cc, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
                 if (d.Length > 0) TextRenderer.DrawText(g, d, fNews, new Rectangle(ROW_X1 - dateW, y, dateW + 2, ROW_H), i == hoverRow ? NewsHover : DateText, TextFormatFlags.NoPrefix | TextFormatFlags.Right | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
             }
@@ -264,7 +264,7 @@ namespace PelraLio
         {
             using (var b = new SolidBrush(Color.FromArgb(30, 24, 20))) g.FillRectangle(b, box);
             using (var p = new Pen(edge)) g.DrawRectangle(p, box);
-            if (on) Tick(g, box.X + 1, box.Y, Color.FromArgb(255, 210, 90), 2f);
+            if (on) CheckMark(g, box.X + 1, box.Y, Color.FromArgb(255, 210, 90), 2f);
         }
 
         void DrawAuto(Graphics g)
@@ -296,7 +296,7 @@ namespace PelraLio
             string st = testOn == null ? "กำลังตรวจ..." : (testOn == true ? (testWeb ? "ออนไลน์ (ผ่านเว็บ)" : "ออนไลน์") : "ปิดอยู่");
             Color ac = testOn == null ? Grey : (testOn == true ? OnText : OffText);
             const string lbl = "เซิฟทดสอบ (GM)";
-            int lw = TW(g, lbl, fBar);
+            int lw = TextWidth(g, lbl, fBar);
             TextRenderer.DrawText(g, lbl, fBar, new Rectangle(box.Right + 6, chip.Y, lw + 2, chip.Height), Cream, TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
             using (var sb = new SolidBrush(ac))
             {

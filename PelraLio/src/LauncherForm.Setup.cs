@@ -418,7 +418,7 @@ namespace PelraLio
             }
         }
 
-        static int TW(Graphics g, string s, Font f)
+        static int TextWidth(Graphics g, string s, Font f)
         {
             // These flags match those in Outlined, so the measured width equals the drawn width.
             return TextRenderer.MeasureText(g, s, f, Size.Empty,
@@ -528,11 +528,11 @@ namespace PelraLio
         {
             int gap = 14;
             // Starting at -gap gives n words n-1 gaps. Widths 40 and 60 total 100 + gap.
-            int total = -gap; foreach (string w in words) total += TW(g, w, f) + gap;
+            int total = -gap; foreach (string w in words) total += TextWidth(g, w, f) + gap;
             int x = cx - total / 2;
             for (int i = 0; i < words.Length; i++)
             {
-                int ww = TW(g, words[i], f);
+                int ww = TextWidth(g, words[i], f);
                 // Two extra pixels of width leave room for the outline's one-pixel offsets. cols
                 // needs at least as many entries as words.
                 Outlined(g, words[i], f, new Rectangle(x, y, ww + 2, 18), cols[i], Color.FromArgb(20, 8, 4), TextFormatFlags.VerticalCenter);
