@@ -201,13 +201,13 @@ public partial class LauncherForm : Form {
             SmoothingMode smOld = g.SmoothingMode;
             g.SmoothingMode = SmoothingMode.None;
             // The ellipse is one pixel smaller, so the rim stays inside r.
-            var ered = new RectangleF(r.X, r.Y, r.Width - 1, r.Height - 1);
-            using (LinearGradientBrush lb = new LinearGradientBrush(ered,
+            var disc = new RectangleF(r.X, r.Y, r.Width - 1, r.Height - 1);
+            using (LinearGradientBrush lb = new LinearGradientBrush(disc,
                        hov ? Color.FromArgb(220, 70, 44) : Color.FromArgb(160, 34, 22),
                        hov ? Color.FromArgb(120, 16, 10) : Color.FromArgb(70, 8, 4), LinearGradientMode.Vertical))
-                g.FillEllipse(lb, ered);
+                g.FillEllipse(lb, disc);
             using (Pen rim = new Pen(hov ? Color.FromArgb(255, 230, 150) : Color.FromArgb(214, 168, 80), 1.5f))
-                g.DrawEllipse(rim, ered);
+                g.DrawEllipse(rim, disc);
             g.SmoothingMode = SmoothingMode.AntiAlias;
             using (Pen p = new Pen(Color.FromArgb(255, 240, 214), 2f) { StartCap = LineCap.Round, EndCap = LineCap.Round }) {
                 int cx = r.X + r.Width / 2, cy = r.Y + r.Height / 2;
