@@ -17,7 +17,7 @@ namespace PelraLio {
   static readonly Rectangle SEL1=new Rectangle(178,389,268,44), SEL2=new Rectangle(542,389,258,44), NEWS=new Rectangle(151,452,676,108), BAR=new Rectangle(158,535,662,23);
   void CheckOne(int which){
    var host=Program.GameHost();
-   int port=which==1?TEST_LOGIN_PORT:which==2?33010:loginPort;
+   int port=which==1?TEST_LOGIN_PORT:which==2?ClassicStarter.PVP_PORT:loginPort;
    new Thread(delegate(){ bool on=false; bool viaWeb=false;
     try{ using(var c=new TcpClient()){ var a=c.BeginConnect(host,port,null,null); on=a.AsyncWaitHandle.WaitOne(10000)&&c.Connected; } }catch{}
     if(!on && which!=2 && Program.TunnelReachable(port)){ on=true; viaWeb=true; }   // direct probe failed: server is up via the web tunnel
