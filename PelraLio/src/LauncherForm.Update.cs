@@ -144,17 +144,17 @@ namespace PelraLio {
                if (string.Equals(Path.GetFileName(Path.GetDirectoryName(me)), "3K-Classic-GMTest", StringComparison.OrdinalIgnoreCase)) return 0;
                 Type wsh = Type.GetTypeFromProgID("WScript.Shell");
                 object shell = Activator.CreateInstance(wsh);
-                string lnkName = Path.GetFileName(me);
+                string exeName = Path.GetFileName(me);
                 foreach (string dir in dirs) {
                     // Desktop folders and folders outside the Start menu are scanned only at top
                     // level. Start menu folders are scanned with all their subfolders.
-                    bool startMenu = dir.EndsWith("Desktop", StringComparison.OrdinalIgnoreCase) || !IsStartMenu(dir);
+                    bool topOnly = dir.EndsWith("Desktop", StringComparison.OrdinalIgnoreCase) || !IsStartMenu(dir);
                     string[] lnks;
-                    try { if (!Directory.Exists(dir)) continue; lnks = Directory.GetFiles(dir, "*.lnk", startMenu ? SearchOption.TopDirectoryOnly : SearchOption.AllDirectories); }
+                    try { if (!Directory.Exists(dir)) continue; lnks = Directory.GetFiles(dir, "*.lnk", topOnly ? SearchOption.TopDirectoryOnly : SearchOption.AllDirectories); }
                     catch { continue; }
                     foreach (string lnk in lnks) {
                         try {
-                            if (!Mentions(lnk, lnkName)) continue;
+                            if (!Mentions(lnk, exeName)) continue;
                             object sc = wsh.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell, new object[]{ lnk });
                             Type scT = sc.GetType();
                             string target = scT.InvokeMember("TargetPath", BindingFlags.GetProperty, null, sc, null) as string;
@@ -269,12 +269,12 @@ namespace PelraLio {
         /* ── ถามแบบมี checkbox ในป๊อปอัปเดียว: อัปเดต / ข้าม / โหลดแพตช์เอง ── */
         void ShowChoice() {
             var u = pendingUp; if (u == null) return;
-            string fly = null;
+            string choice = null;
             // The 9 characters removed are "--choice=". The last matching argument wins. Values
             // other than update or skip fall through to the dialog.
-            foreach (string a in Program.Args) if (a.StartsWith("--choice=", StringComparison.OrdinalIgnoreCase)) fly = a.Substring(9).ToLowerInvariant();
-            if (fly == "update") { DoUpdate(); return; }
-            if (fly == "skip")   { DoSkip(); return; }
+            foreach (string a in Program.Args) if (a.StartsWith("--choice=", StringComparison.OrdinalIgnoreCase)) choice = a.Substring(9).ToLowerInvariant();
+            if (choice == "update") { DoUpdate(); return; }
+            if (choice == "skip")   { DoSkip(); return; }
             DialogResult r;
             bool check;
             using (K3Dialog d = BuildChoice(u, autoUpd, filesOk)) {
@@ -330,31 +330,31 @@ namespace PelraLio {
                 new[]{ "เข้าเกมเลย", "ยกเลิก" }, new[]{ DialogResult.Yes, DialogResult.No }, 1);
 
         /* ── ถามก่อนเปิดเซิฟทดสอบ ── */
-        static DialogResult AskGmTest(IWin32Window owner, string T, bool exists) =>
+        static DialogResult AskGmTest(IWin32Window owner, string folder, bool exists) =>
             K3Dialog.Ask(owner,
                 "เซิฟทดสอบใช้ไฟล์เกมรุ่นทดสอบ (ใหม่กว่าเซิฟหลัก) จึงเข้าจากโฟลเดอร์เกมนี้ไม่ได้\n\n"
-                + (exists ? "จะเปิดโฟลเดอร์ทดสอบ GM\n  " + T
-                          : "จะสร้างโฟลเดอร์ทดสอบ GM\n  " + T + "\nไฟล์ .pak ใช้ร่วมกับโฟลเดอร์นี้ (ไม่กินพื้นที่เพิ่ม) ไฟล์อื่นคัดลอก และสร้างไอคอน \"3K-Classic GM TEST\" บนเดสก์ท็อป")
+                + (exists ? "จะเปิดโฟลเดอร์ทดสอบ GM\n  " + folder
+                          : "จะสร้างโฟลเดอร์ทดสอบ GM\n  " + folder + "\nไฟล์ .pak ใช้ร่วมกับโฟลเดอร์นี้ (ไม่กินพื้นที่เพิ่ม) ไฟล์อื่นคัดลอก และสร้างไอคอน \"3K-Classic GM TEST\" บนเดสก์ท็อป")
                 + "\n\nจากนั้นเปิดตัวเปิดเกมของโฟลเดอร์ทดสอบ: โหลดไฟล์ทดสอบ แล้วเข้าเซิฟทดสอบ\nโฟลเดอร์เกมนี้จะไม่ถูกเปลี่ยนหรือลบอะไรเลย",
                 "เซิฟทดสอบ (GM)", K3Icon.Question, new[]{ "เปิดเซิฟทดสอบ", "ยกเลิก" },
                 new[]{ DialogResult.Yes, DialogResult.No }, 0);
 
         /* เปิด (หรือสร้าง) โฟลเดอร์ทดสอบ GM แล้วเปิดตัวเปิดเกมในนั้น */
         void OpenGmTest() { OpenGmTest(Program.Dir, null); }
-        void OpenGmTest(string game, string parent) {
+        void OpenGmTest(string gameDir, string parent) {
             // The test folder cannot be built while an update or another build is running.
             if (up != null || makingTest) { K3Dialog.Say(this, "กำลังอัปเดตอยู่ กรุณารอให้เสร็จก่อน", "เซิฟทดสอบ (GM)", K3Icon.Info); return; }
             // With no parent given, an existing GM folder is reused, or the default path is used.
             // A chosen parent always gets 3K-Classic-GMTest inside it.
-            string app = parent == null ? GmTestFolder.Existing(game) ?? GmTestFolder.PathFor(game)
+            string testDir = parent == null ? GmTestFolder.Existing(gameDir) ?? GmTestFolder.PathFor(gameDir)
                                         : Path.Combine(parent, "3K-Classic-GMTest");
-            string[] tries = { GmTestFolder.PathFor(game), GmTestFolder.FallbackPath(), app };
+            string[] tries = { GmTestFolder.PathFor(gameDir), GmTestFolder.FallbackPath(), testDir };
             // Every candidate location is checked so a second copy is not started beside a running
             // one.
-            foreach (string U in tries) if (GmTestFolder.LauncherRunningIn(U)) { K3Dialog.Say(this, "ตัวเปิดเกมหรือเกมของโฟลเดอร์ทดสอบ GM เปิดอยู่แล้ว\n  " + U, "เซิฟทดสอบ (GM)", K3Icon.Info); return; }
+            foreach (string dir in tries) if (GmTestFolder.LauncherRunningIn(dir)) { K3Dialog.Say(this, "ตัวเปิดเกมหรือเกมของโฟลเดอร์ทดสอบ GM เปิดอยู่แล้ว\n  " + dir, "เซิฟทดสอบ (GM)", K3Icon.Info); return; }
             // The question is asked only on the first call from this game folder. Retries after
             // picking a folder skip it.
-            if (parent == null && game == Program.Dir && AskGmTest(this, app, File.Exists(Path.Combine(app, "3K-Classic.exe"))) != DialogResult.Yes) return;
+            if (parent == null && gameDir == Program.Dir && AskGmTest(this, testDir, File.Exists(Path.Combine(testDir, "3K-Classic.exe"))) != DialogResult.Yes) return;
             makingTest = true;
             // The screen state is saved so a failed build can put the bar, status and Play button
             // back.
@@ -364,7 +364,7 @@ namespace PelraLio {
             string exe = Application.ExecutablePath;
             // Progress stays between 0.001 and 0.999 while building. Only a successful launch sets
             // it to 1.
-            Run(() => GmTestFolder.Create(game, exe, parent, (tx, p) => UI(() => { statusText = tx; statusColor = StatusText; SetProgress(Math.Max(0.001, Math.Min(0.999, p))); }), true),
+            Run(() => GmTestFolder.Create(gameDir, exe, parent, (tx, p) => UI(() => { statusText = tx; statusColor = StatusText; SetProgress(Math.Max(0.001, Math.Min(0.999, p))); }), true),
                 () => {
                     string nf = GmTestFolder.LastFolder;
                     try {
@@ -393,7 +393,7 @@ namespace PelraLio {
                             string picked = PickFolder("เลือกที่เก็บโฟลเดอร์ทดสอบ GM (จะสร้างโฟลเดอร์ 3K-Classic-GMTest ข้างใน)");
                             // This keeps the same game folder but builds the copy under the chosen
                             // parent.
-                            if (picked != null) OpenGmTest(game, picked);
+                            if (picked != null) OpenGmTest(gameDir, picked);
                         }
                     } else {
                         K3Dialog.Say(this, "สร้างโฟลเดอร์ทดสอบ GM ไม่สำเร็จ\n" + Program.Clean(e), "เซิฟทดสอบ (GM)", K3Icon.Error);
