@@ -136,17 +136,17 @@ namespace PelraLio {
         var vi=new ProcessStartInfo(v,"--pid "+g.Id); vi.WorkingDirectory=Program.Dir; vi.UseShellExecute=false; Process.Start(vi); }catch{}
   }
 
-void RenderTick(object a, EventArgs be){ AnimTick(); Present();}
-    void StartRendering(object a, EventArgs be){
+void RenderTick(object sender, EventArgs e){ AnimTick(); Present();}
+    void StartRendering(object sender, EventArgs e){
      if(layered){ fade=lite?(byte)255:(byte)0; Present(); }
      if(layered||keyed){ renderTimer.Start(); }
     }
-    void SweepTick(object a, EventArgs be){
+    void SweepTick(object sender, EventArgs e){
      if(ShowSweep() && Visible && WindowState!=FormWindowState.Minimized){ sweep=(sweep+(lite?44:22))%(BAR.Width+160); Invalidate(Rectangle.Inflate(BAR,3,3)); }
     }
-    void ServerTick(object a, EventArgs be){ if(up==null) CheckServer(); }
-    void MaintTick(object a, EventArgs be){ CheckMaint(); CheckPvpSwitch(); }
-    void ClearHover(object a, EventArgs be){ SetHot(null); SetHoverRow(-1); }
+    void ServerTick(object sender, EventArgs e){ if(up==null) CheckServer(); }
+    void MaintTick(object sender, EventArgs e){ CheckMaint(); CheckPvpSwitch(); }
+    void ClearHover(object sender, EventArgs e){ SetHot(null); SetHoverRow(-1); }
     void HandleKey(object o, KeyEventArgs e){
      lastInput=Environment.TickCount;
      if(e.KeyCode==Keys.Escape) Close();
@@ -160,7 +160,7 @@ void RenderTick(object a, EventArgs be){ AnimTick(); Present();}
      if(e.KeyCode==Keys.H && e.Control && e.Shift){ e.Handled=true; e.SuppressKeyPress=true; AskGmUnlock(); }
      if(e.KeyCode==Keys.Return && playEnabled) PlayPressed();
     }
-    void FormLoaded(object a, EventArgs be){
+    void FormLoaded(object sender, EventArgs e){
      ThreadStart iconJob = RefreshShortcutIcon;
      Thread iconThread = new Thread(iconJob);
      iconThread.IsBackground = true;
