@@ -44,7 +44,7 @@ namespace PelraLio {
    SetStatus(on?(test?"พร้อมเข้าเซิฟทดสอบ (เฉพาะ GM)":gmUnlocked&&MaintOn()?"โหมด GM: เข้าเกมได้ระหว่างปิดปรับปรุง":pvp?"พร้อมเข้าเซิฟ PVP (3KINGDOMES-PVP)":"พร้อมเข้าเกม")+(viaWeb?"  (เชื่อมต่อผ่านเว็บ)":""):(test?"เซิฟทดสอบปิดอยู่":pvp?"เซิฟ PVP ปิดอยู่":"เซิฟเวอร์ปิดปรับปรุง")+" - รอเซิฟเปิด (ตรวจทุก 15 วินาที)",on?OnText:ErrorText);
   }
   string EtaText(){ string e=maint==null?"":maint.eta; return e.StartsWith("เปิด")?e:"คาดว่าจะเปิด: "+e; }
-  string MaintLine(){ string parts="เซิร์ฟเวอร์ปิดปรับปรุง"; if(maint!=null&&maint.eta.Length>0) parts+="  "+EtaText(); return shownMaintLine=parts+"  (ตรวจสอบอัตโนมัติทุก 1 นาที)"; }
+  string MaintLine(){ string line="เซิร์ฟเวอร์ปิดปรับปรุง"; if(maint!=null&&maint.eta.Length>0) line+="  "+EtaText(); return shownMaintLine=line+"  (ตรวจสอบอัตโนมัติทุก 1 นาที)"; }
   void CheckMaint(){ if(maintReading)return; maintReading=true; new Thread(delegate(){ Program.MaintState m=null; try{m=Program.ReadMaint();}catch{} UI(delegate(){ maintReading=false; ApplyMaint(m); });}){IsBackground=true}.Start(); }
   void ApplyMaint(Program.MaintState m){
    bool was=MaintBlocked(), wasOn=MaintOn();
@@ -130,10 +130,10 @@ namespace PelraLio {
    Close();
   }
   // the main-server voice helper is started with the game's process id
-  void StartVoice(Process g){
+  void StartVoice(Process gameProcess){
    try{ string v=Path.Combine(Program.Dir,"k3voice.exe");
-        if(g==null||!File.Exists(v)) return;
-        var vi=new ProcessStartInfo(v,"--pid "+g.Id); vi.WorkingDirectory=Program.Dir; vi.UseShellExecute=false; Process.Start(vi); }catch{}
+        if(gameProcess==null||!File.Exists(v)) return;
+        var vi=new ProcessStartInfo(v,"--pid "+gameProcess.Id); vi.WorkingDirectory=Program.Dir; vi.UseShellExecute=false; Process.Start(vi); }catch{}
   }
 
 void RenderTick(object sender, EventArgs e){ AnimTick(); Present();}
