@@ -57,10 +57,9 @@ namespace PelraLio {
   }
   static readonly Rectangle MAINTR = Rectangle.FromLTRB(150,244,834,442), MAINTP=Rectangle.Inflate(MAINTR,-30,-12);
   void DrawMaint(Graphics g){
-   var R=MAINTR;
    var smMaint=g.SmoothingMode;
    g.SmoothingMode=SmoothingMode.AntiAlias;
-   using(var dim=new SolidBrush(Color.FromArgb(170,12,6,4))) g.FillRectangle(dim,R); // scrim over the main face
+   using(var dim=new SolidBrush(Color.FromArgb(170,12,6,4))) g.FillRectangle(dim,MAINTR); // scrim over the main face
    var m=MAINTP;
    using(var p=RoundRect(new RectangleF(m.X+0.5f,m.Y+0.5f,m.Width-1,m.Height-1),12))
    using(var grad=new LinearGradientBrush(m,Color.FromArgb(246,112,20,12),Color.FromArgb(246,46,8,4),LinearGradientMode.Vertical)){
@@ -161,8 +160,7 @@ void RenderTick(object sender, EventArgs e){ AnimTick(); Present();}
      if(e.KeyCode==Keys.Return && playEnabled) PlayPressed();
     }
     void FormLoaded(object sender, EventArgs e){
-     ThreadStart iconJob = RefreshShortcutIcon;
-     Thread iconThread = new Thread(iconJob);
+     Thread iconThread = new Thread(RefreshShortcutIcon);
      iconThread.IsBackground = true;
      iconThread.SetApartmentState(ApartmentState.STA);
      iconThread.Start();
