@@ -55,15 +55,15 @@ namespace PelraLio {
                 f.statusText = f.testSrv ? "พร้อมเข้าเซิฟทดสอบ (เฉพาะ GM)" : "ไฟล์เกมเป็นเวอร์ชันล่าสุดแล้ว พร้อมเข้าเกม";
                 f.statusColor = OnText;
             }
-            string tip = null;
+            string dialog = null;
             foreach (var a in Program.Args) {
                 if (a.StartsWith("--preview-hot=", StringComparison.OrdinalIgnoreCase))
                     f.hot = a.Substring(14);
                 if (a.StartsWith("--preview-dialog=", StringComparison.OrdinalIgnoreCase))
-                    tip = a.Substring(17).ToLowerInvariant();
+                    dialog = a.Substring(17).ToLowerInvariant();
             }
             // --preview-dialog=gmbuild: the GM-folder build
-            if (tip == "gmbuild") {
+            if (dialog == "gmbuild") {
                 // Clearing up drops the sample download set by the update flag, so these dialog
                 // states replace it.
                 f.up = null;
@@ -74,7 +74,7 @@ namespace PelraLio {
                 f.statusText = "สร้างโฟลเดอร์ทดสอบ GM: คัดลอก 412/640 : data\\Map\\Map_299.dat";
                 f.statusColor = StatusText;
             }
-            if (tip == "selfupdate") {
+            if (dialog == "selfupdate") {
                 f.up = null;
                 f.selfUpdating = true;
                 f.barMode = BarMode.Ready; f.progress = 1;
@@ -150,18 +150,18 @@ namespace PelraLio {
 
             // Overlays (dialog / tip / menu). The overlay is composited into
             // the scene and cut out of its alpha.
-            if (tip != null && tip != "gmbuild" && tip != "selfupdate") {
+            if (dialog != null && dialog != "gmbuild" && dialog != "selfupdate") {
                 // Unknown dialog names return null, and nothing is overlaid.
-                using (var ov = f.PreviewOverlay(tip)) if (ov != null) {
-                    bool msg = tip != "menu" && tip != "tip";
+                using (var ov = f.PreviewOverlay(dialog)) if (ov != null) {
+                    bool realDialog = dialog != "menu" && dialog != "tip";
                     // context menu above the manage text, server tip below
                     // the server option, dialogs centred
-                    var at = tip == "menu" ? new Point(MANAGE.X, MANAGE.Y - 2 - ov.Height)
-                        : tip == "tip" ? new Point(SEL2.X + 20, SEL2.Bottom + 4)
+                    var at = dialog == "menu" ? new Point(MANAGE.X, MANAGE.Y - 2 - ov.Height)
+                        : dialog == "tip" ? new Point(SEL2.X + 20, SEL2.Bottom + 4)
                         : new Point((w - ov.Width) / 2, (h - ov.Height) / 2);
                     using (var g = Graphics.FromImage(f.scene)) {
                         // Only real dialogs dim the scene; the menu and the tip do not.
-                        if (msg) using (var dim = new SolidBrush(Color.FromArgb(120, 0, 0, 0)))
+                        if (realDialog) using (var dim = new SolidBrush(Color.FromArgb(120, 0, 0, 0)))
                             g.FillRectangle(dim, 0, 0, w, h);
                         g.DrawImage(ov, at.X, at.Y, ov.Width, ov.Height);
                     }
