@@ -81,9 +81,9 @@ namespace PelraLio {
             }
             foreach (var a in args) {
                 if (a.StartsWith("--refresh-icons=", StringComparison.OrdinalIgnoreCase)) {
-                    // Icon names are separated by ';', and empty entries are dropped.
-                    var want = new List<string>(a.Substring(16).Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries));
-                    int n = LauncherForm.RefreshIcons(want);
+                    // Folder paths are separated by ';', and empty entries are dropped.
+                    var dirs = new List<string>(a.Substring(16).Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries));
+                    int n = LauncherForm.RefreshIcons(dirs);
                     File.WriteAllText(Path.Combine(Dir, "launcher.log"), "RESULT icons " + n + "\r\n");
                     return 0;
                 }
