@@ -164,7 +164,7 @@ namespace QuavoRia
             {
                 try {
                     cards = new ThreeCardPage();
-                    curC = new byte[1398 * 612 * 4]; mixC = new byte[curC.Length];
+                    curC = new byte[ThreeCardPage.W * ThreeCardPage.H * 4]; mixC = new byte[curC.Length];
                 } catch (Exception ex) { Program.Log("cards-page", ex); cards = null; }
             }
             // The three-card row is used only when three servers exist, no other home layout is
@@ -669,8 +669,8 @@ namespace QuavoRia
                         dirty = false;
                     }
                     if (fade < 1f && from != null && from.Length == curC.Length)
-                    { Frames.Lerp(from, curC, fade, mixC); Present(mixC, 1398, 612); }
-                    else Present(curC, 1398, 612);
+                    { Frames.Lerp(from, curC, fade, mixC); Present(mixC, ThreeCardPage.W, ThreeCardPage.H); }
+                    else Present(curC, ThreeCardPage.W, ThreeCardPage.H);
                     return;
                 }
                 if (OnLegacy)
