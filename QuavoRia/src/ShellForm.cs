@@ -863,7 +863,7 @@ namespace QuavoRia
             if (id == "patch") return "เปิดหน้าดาวน์โหลดแพตช์ เพื่ออัปเดตด้วยตัวเอง";
             if (id == "manage") return "ตรวจสอบไฟล์ เปลี่ยนโฟลเดอร์เกม ส่งรายงานปัญหา ถอนการติดตั้ง";
             if (id == "donate") return ShellLogic.DonateEnabled(Cur) ? "เติมเงิน / สนับสนุนเซิร์ฟ" : "เร็ว ๆ นี้";
-            if (id == "dl_pause") return ShellLogic.DlState(Cur) == 3
+            if (id == "dl_pause") return ShellLogic.DlState(Cur) == DownloadCtl.DL_PAUSED
                     ? "โหลดต่อจากจุดที่หยุดไว้" : "หยุดดาวน์โหลดไว้ก่อน (กดดาวน์โหลดต่อแล้วจะโหลดต่อจากเดิม)";
             if (id == "dl_cancel") return "ยกเลิกการดาวน์โหลด (ส่วนที่โหลดไว้แล้วยังเก็บไว้ "
                     + "กดดาวน์โหลดอีกครั้งจะโหลดต่อจากเดิม)";
@@ -1005,9 +1005,9 @@ namespace QuavoRia
         {
             var e = Cur; int s = ShellLogic.DlState(e);
             // Only states 1 and 3 act. State 3 resumes; any other button press pauses.
-            if (s != 1 && s != 3) return;
+            if (s != DownloadCtl.DL_RUNNING && s != DownloadCtl.DL_PAUSED) return;
             if (id == "dl_cancel") Safe(delegate { e.CancelDownload(); });
-            else if (s == 3) Safe(delegate { e.ResumeDownload(); });
+            else if (s == DownloadCtl.DL_PAUSED) Safe(delegate { e.ResumeDownload(); });
             else Safe(delegate { e.PauseDownload(); });
             Touch();
         }
