@@ -179,13 +179,13 @@ namespace QuavoRia
                 Painter.Defer = Small.On;
                 painter.Dispose();
                 painter = new Painter();               // restart the back + art cache at the new size
-                var is0 = Small.Size(Lay.W, Lay.H);
-                ClientSize = is0;
+                var shrunk = Small.Size(Lay.W, Lay.H);
+                ClientSize = shrunk;
                 var wa0 = Screen.PrimaryScreen.WorkingArea;
-                Location = new Point(wa0.Left + Math.Max(0, (wa0.Width - is0.Width) / 2),
-                                     wa0.Top + (wa0.Height - is0.Height) / 2);
+                Location = new Point(wa0.Left + Math.Max(0, (wa0.Width - shrunk.Width) / 2),
+                                     wa0.Top + (wa0.Height - shrunk.Height) / 2);
                 cur = new byte[Lay.W * Lay.H * 4]; mix = new byte[cur.Length];
-                if (Small.On) { curS = new byte[is0.Width * is0.Height * 4]; mixS = new byte[curS.Length]; }
+                if (Small.On) { curS = new byte[shrunk.Width * shrunk.Height * 4]; mixS = new byte[curS.Length]; }
             }
             if (N > 2 && cards == null && TabsHome && legacyPage != null)
             {
@@ -690,24 +690,24 @@ namespace QuavoRia
                 {
                     // Shrunk once per drawn frame, not once per paint: the fade only
                     // blends the cached shrunk frames.
-                    var is0 = Small.Size(Lay.W, Lay.H);
+                    var shrunk = Small.Size(Lay.W, Lay.H);
                     // The shrink runs once per composed frame. Later fade ticks only blend the
                     // cached shrunk frames.
                     if (dirty) { painter.Compose(view); Frames.Read(painter.Frame, cur);   // live part only
                         System.Buffer.BlockCopy(Small.Shrink(cur, Lay.W, Lay.H,
                             Painter.DrawLate), 0, curS, 0, curS.Length); dirty = false; }
-                    byte[] s00 = curS;
+                    byte[] shown = curS;
                     if (fade < 1f && from != null && from.Length == curS.Length)
-                    { Frames.Lerp(from, curS, fade, mixS); s00 = mixS; }
-                    Present(s00, is0.Width, is0.Height); return;
+                    { Frames.Lerp(from, curS, fade, mixS); shown = mixS; }
+                    Present(shown, shrunk.Width, shrunk.Height); return;
                 }
                 if (dirty) { painter.Compose(view); Frames.Read(painter.Frame, cur); dirty = false; }
                 byte[] f = cur;
                 if (fade < 1f && from != null && from.Length == cur.Length) { Frames.Lerp(from, cur, fade, mix); f = mix; }
                 if (CardRow3.On && Small.On)
                 {
-                    var is00 = Small.Size(Lay.W, Lay.H);
-                    Present(Small.Shrink(f, Lay.W, Lay.H), is00.Width, is00.Height);
+                    var shrunk = Small.Size(Lay.W, Lay.H);
+                    Present(Small.Shrink(f, Lay.W, Lay.H), shrunk.Width, shrunk.Height);
                 }
                 else Present(f, Lay.W, Lay.H);
             }
