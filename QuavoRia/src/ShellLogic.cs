@@ -207,7 +207,7 @@ namespace QuavoRia
         /// The total pill over every card: the players of the servers that are up. With none up it
         /// reads "เซิฟปิด" (red) when every server is known to be off, else "..." (grey).
         /// </summary>
-        public static void TotalPill(IServerEngine[] all, out string label, out string number, out int outq)
+        public static void TotalPill(IServerEngine[] all, out string label, out string number, out int totalDot)
         {
             label = "ออนไลน์รวม";
             int sum = 0; bool any = false, unknown = false;
@@ -222,13 +222,13 @@ namespace QuavoRia
                 if (n >= 0) { sum += n; any = true; }
                 else unknown = true;
             }
-            if (any) { number = sum.ToString("N0"); outq = 0; }
-            else if (unknown) { number = "..."; outq = 2; }
-            else { number = "เซิฟปิด"; outq = 1; }
+            if (any) { number = sum.ToString("N0"); totalDot = 0; }
+            else if (unknown) { number = "..."; totalDot = 2; }
+            else { number = "เซิฟปิด"; totalDot = 1; }
         }
-        public static void TotalPill(IServerEngine a, IServerEngine b, out string label, out string number, out int outq)
+        public static void TotalPill(IServerEngine a, IServerEngine b, out string label, out string number, out int totalDot)
         {
-            TotalPill(new[] { a, b }, out label, out number, out outq);
+            TotalPill(new[] { a, b }, out label, out number, out totalDot);
         }
 
         // ======== start button, status bar ========
