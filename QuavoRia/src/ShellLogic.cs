@@ -370,16 +370,16 @@ namespace QuavoRia
             if (dir.Length == 0) { err = "กรุณาเลือกโฟลเดอร์ที่จะติดตั้ง " + p.Title; return -1; }
             string other = "โฟลเดอร์นี้มีเกมของ" + (string.IsNullOrEmpty(otherTitle) ? "เซิร์ฟอื่น" : " " + otherTitle + " ") + "อยู่แล้ว\n  " + dir + "\nกรุณาเลือกโฟลเดอร์อื่น";
             if (InForeign(dir, foreign)) { err = other; return -1; }
-            string k = KindOf(p, dir);
-            if (k == p.Id) { where = dir; return 1; }
-            if (k == "empty") { where = dir; return 0; }
-            if (k != "not-game") { err = other; return -1; }
+            string kind = KindOf(p, dir);
+            if (kind == p.Id) { where = dir; return 1; }
+            if (kind == "empty") { where = dir; return 0; }
+            if (kind != "not-game") { err = other; return -1; }
             // Other files: the game goes into its own subfolder.
             string sub = Norm(Path.Combine(dir, p.FolderName));
-            k = KindOf(p, sub);
-            if (k == p.Id) { where = sub; return 1; }
-            if (k == "empty" && !InForeign(sub, foreign)) { where = sub; return 0; }
-            err = k == "not-game" ? "โฟลเดอร์นี้มีไฟล์อื่นอยู่แล้ว\n  " + sub + "\nกรุณาเลือกโฟลเดอร์ว่าง" : other;
+            kind = KindOf(p, sub);
+            if (kind == p.Id) { where = sub; return 1; }
+            if (kind == "empty" && !InForeign(sub, foreign)) { where = sub; return 0; }
+            err = kind == "not-game" ? "โฟลเดอร์นี้มีไฟล์อื่นอยู่แล้ว\n  " + sub + "\nกรุณาเลือกโฟลเดอร์ว่าง" : other;
             return -1;
         }
 
