@@ -1150,10 +1150,10 @@ namespace QuavoRia
             // With two servers the other one is always 1 - i.
             if (N == 2) return prof[1 - i].Title;
             try {
-                string k = ShellLogic.KindOf(prof[i], picked);
+                string kind = ShellLogic.KindOf(prof[i], picked);
                 // The folder's kind as seen by this server's profile is tried first, then each
                 // other profile's own test.
-                for (int o = 0; o < N; o++) if (o != i && k == prof[o].Id) return prof[o].Title;
+                for (int o = 0; o < N; o++) if (o != i && kind == prof[o].Id) return prof[o].Title;
                 for (int o = 0; o < N; o++) if (o != i && ShellLogic.KindOf(prof[o], picked) == prof[o].Id) return prof[o].Title;
             } catch { }
             return "";
