@@ -402,9 +402,9 @@ namespace QuavoRia
                 try { if (eng[r] != null && eng[r].Busy) any = true; } catch { }
             // Any busy engine is passed to the after-start rule. closingForGame later skips the
             // download warning in OnFormClosing.
-            string k = ShellLogic.AfterStart(cfg.Get("after_start", "close"), any);
-            LastAfterStart = k;         // reported only; never used to decide
-            if (k == "minimize") { if (Visible) WindowState = FormWindowState.Minimized; }
+            string after = ShellLogic.AfterStart(cfg.Get("after_start", "close"), any);
+            LastAfterStart = after;         // reported only; never used to decide
+            if (after == "minimize") { if (Visible) WindowState = FormWindowState.Minimized; }
             else { closingForGame = true; Close(); }
         }
 
