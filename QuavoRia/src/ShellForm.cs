@@ -1213,12 +1213,12 @@ namespace QuavoRia
             {
                 if (ConfirmUninstall)
                 {
-                    string so = ""; try { so = e.UninstallPreview() ?? ""; } catch { }
+                    string preview = ""; try { preview = e.UninstallPreview() ?? ""; } catch { }
                     // An empty preview skips the confirmation and uninstalls directly.
-                    if (so.Length > 0)
+                    if (preview.Length > 0)
                     {
-                        int rr = ShellUi.Ask(this, "ถอนการติดตั้ง " + p.Short, so, new[] { "ถอนการติดตั้ง", "ยกเลิก" }, 1, 1);
-                        if (rr != 0) return;
+                        int r = ShellUi.Ask(this, "ถอนการติดตั้ง " + p.Short, preview, new[] { "ถอนการติดตั้ง", "ยกเลิก" }, 1, 1);
+                        if (r != 0) return;
                     }
                 }
                 e.Uninstall();
