@@ -346,13 +346,13 @@ namespace QuavoRia
         private static bool OwnRecord(string v, out string id, out string dir)
         {
             id = ""; dir = "";
-            int u = v == null ? -1 : v.IndexOf('|');
+            int bar = v == null ? -1 : v.IndexOf('|');
             // A Guid carries 32 hex digits. Anything else is not an identity and
             // must not gate the prompts.
-            if (u != 32) return false;
-            id = v.Substring(0, u);
+            if (bar != 32) return false;
+            id = v.Substring(0, bar);
             // An empty folder is not an identity either.
-            dir = v.Substring(u + 1);
+            dir = v.Substring(bar + 1);
             return dir.Length > 0;
         }
 
