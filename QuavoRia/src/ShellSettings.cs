@@ -40,8 +40,8 @@ namespace QuavoRia
                 bool done = false;
                 for (int i = 0; i < lines.Count; i++)
                 {
-                    string t = lines[i].Trim(); int e = t.IndexOf('=');
-                    if (e > 0 && string.Equals(t.Substring(0, e).Trim(), key, StringComparison.OrdinalIgnoreCase))
+                    string t = lines[i].Trim(); int eq = t.IndexOf('=');
+                    if (eq > 0 && string.Equals(t.Substring(0, eq).Trim(), key, StringComparison.OrdinalIgnoreCase))
                     {
                         // The first occurrence is replaced in place, later duplicates are removed.
                         if (!done) { lines[i] = key + "=" + value; done = true; } else { lines.RemoveAt(i); i--; }
