@@ -30,7 +30,7 @@ namespace QuavoRia
             // LinkInfo: header 0x24 (with the Unicode offsets), VolumeID of a fixed drive with an
             // empty label, then the base path and an empty suffix, ANSI and Unicode.
             byte[] volume = { 0x11, 0, 0, 0, 3, 0, 0, 0, 0, 0, 0, 0, 0x10, 0, 0, 0, 0 };
-            byte[] ansi = Z(Encoding.Default.GetBytes(target), 1), uni = Z(Encoding.Unicode.GetBytes(target), 2);
+            byte[] ansi = Terminated(Encoding.Default.GetBytes(target), 1), uni = Terminated(Encoding.Unicode.GetBytes(target), 2);
             int volAt = 0x24, pathAt = volAt + volume.Length, sufAt = pathAt + ansi.Length, uniAt = sufAt + 1, uniSufAt = uniAt + uni.Length;
             w.Write(uniSufAt + 2); w.Write(0x24); w.Write(1);
             w.Write(volAt); w.Write(pathAt); w.Write(0); w.Write(sufAt); w.Write(uniAt); w.Write(uniSufAt);
@@ -63,7 +63,7 @@ namespace QuavoRia
             catch { return null; }
         }
 
-        static byte[] Z(byte[] s, int n) { byte[] r = new byte[s.Length + n]; Buffer.BlockCopy(s, 0, r, 0, s.Length); return r; }
+        static byte[] Terminated(byte[] s, int n) { byte[] r = new byte[s.Length + n]; Buffer.BlockCopy(s, 0, r, 0, s.Length); return r; }
         static byte[] Sub(byte[] b, int at, int n) { byte[] r = new byte[n]; Buffer.BlockCopy(b, at, r, 0, n); return r; }
 
         // A zero-terminated string, UTF-16 or in the ANSI code page.
