@@ -161,8 +161,7 @@ namespace QuavoRia
                         ThreeCardPage.Text(g, ni[i].date ?? "", small, grey, nr, StringAlignment.Far, StringAlignment.Center);
                     }
 
-                    Rectangle st = LegacyLayout.Status;
-                    ThreeCardPage.Text(g, e.StatusText ?? "", small, e.StatusIsError ? Color.FromArgb(255, 150, 125) : cream, st, StringAlignment.Near, StringAlignment.Center);
+                    ThreeCardPage.Text(g, e.StatusText ?? "", small, e.StatusIsError ? Color.FromArgb(255, 150, 125) : cream, LegacyLayout.Status, StringAlignment.Near, StringAlignment.Center);
                     Rectangle bar = LegacyLayout.Bar;
                     using (var b = new SolidBrush(Color.FromArgb(170, 20, 8, 4))) g.FillRectangle(b, bar);
                     double fill = ShellLogic.BarFill(e);
