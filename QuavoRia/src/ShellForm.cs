@@ -563,7 +563,7 @@ namespace QuavoRia
             if (i == view.Sel || i < 0 || i >= N || (i == 2 && legacyPage == null)) return;
             int old = view.Sel;
             // Crossfade, unless a plain layout swaps between the legacy page and the others.
-            bool instant = cards != null || CardRow3.On || (old == 2) == (i == 2);
+            bool crossfade = cards != null || CardRow3.On || (old == 2) == (i == 2);
             if (cards != null)
             {
                 from = (byte[])curC.Clone();
@@ -573,9 +573,9 @@ namespace QuavoRia
             {
                 from = (byte[])curT.Clone();
                 fade = 0f; fadeStart = Environment.TickCount;
-                instant = true;
+                crossfade = true;
             }
-            else if (instant)
+            else if (crossfade)
             {
                 // The fade starts from the buffer currently on screen: the shrunk one, the legacy
                 // one or the full-size one.
@@ -587,7 +587,7 @@ namespace QuavoRia
             view.Sel = i;
             // No crossfade means the page layout itself changed, so a hot or pressed id from the
             // old page would point at the wrong control.
-            if (!instant) { view.Hot = null; view.Down = null; }
+            if (!crossfade) { view.Hot = null; view.Down = null; }
             cfg.Set("selected", prof[i].Id);
             // The old engine is deactivated before the new one is activated, matching
             // StartEngines.
