@@ -109,7 +109,7 @@ namespace QuavoRia
         public void OpenUrl(string url) { }
         public string LinkUrl(string key) { return ""; }
 
-        public int DownloadControl { get { return 0; } }
+        public int DownloadControl { get { return DownloadCtl.DL_NONE; } }
         /// <summary>
         /// Pause and cancel do nothing and show nothing; only resume shows the notice.
         /// </summary>
