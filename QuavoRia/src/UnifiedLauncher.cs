@@ -486,7 +486,7 @@ namespace QuavoRia
                 InstallMark = "3K-Classic.install",
                 UserAgent = "K3L/31" + (K3.LauncherBuild > 0 ? " 3K/" + K3.LauncherBuild : ""),
                 ApiPath = "api/", MaintFile = "maint.php", StatusFile = "status.php",
-                MaintGmFile = "maintgm.php", TunnelPath = null, LoginPort = 31010,
+                MaintGmFile = "maintgm.php", TunnelPath = null, LoginPort = ClassicStarter.LOGIN_PORT,
                 ProbePorts = new int[] { 31010, 31014, 31015, 31016 },
                 ReportTag = "",
                 EncBase = ClassicAddresses.E_BASE, EncMirrors = ClassicAddresses.E_MIRRORS,
@@ -504,7 +504,7 @@ namespace QuavoRia
                 Id = "yaksa", Title = "เซิฟ PVP", Short = "เซิฟ PVP", FolderName = "3K-Yaksa",
                 InstallMark = "3K-Yaksa.install", UserAgent = "K3Y/U1",
                 ApiPath = "yaksa/api/", MaintFile = "maint.json", StatusFile = "status.php",
-                MaintGmFile = "maintgm.php", TunnelPath = "/k3ty/", LoginPort = 34010,
+                MaintGmFile = "maintgm.php", TunnelPath = "/k3ty/", LoginPort = YaksaStarter.LOGIN_PORT,
                 ProbePorts = new int[] { 34010, 34014, 34015, 34016 },
                 ReportTag = "yaksa",
                 EncBase = YaksaAddresses.E_BASE, EncMirrors = YaksaAddresses.E_MIRRORS,
@@ -520,7 +520,7 @@ namespace QuavoRia
             ServerProfile legacy = new ServerProfile {
                 Id = "legacy", Title = "3K LEGACY", Short = "3K LEGACY", FolderName = "3K-Legacy", InstallMark = "3K-Legacy.install",
                 UserAgent = "K3L/31 LEGACY/U" + K3.LauncherBuild, ApiPath = "api/", MaintFile = "maint.php", StatusFile = "status.php",
-                MaintGmFile = "maintgm.php", TunnelPath = "/k3t/", TunnelHost = "tunnel.server-two.example", LoginPort = 31010,
+                MaintGmFile = "maintgm.php", TunnelPath = "/k3t/", TunnelHost = "tunnel.server-two.example", LoginPort = LegacyStarter.LOGIN_PORT,
                 ProbePorts = new int[] { 31010, 31014, 31015, 31016 },
                 ReportTag = "legacy",
                 EncBase = LegacyAddresses.E_BASE, EncMirrors = LegacyAddresses.E_MIRRORS, EncManifest = LegacyAddresses.E_MANIFEST, EncPatch = LegacyAddresses.E_PATCH, Decode = LegacyAddresses.S, Token = LegacyAddresses.SecToken, Voice = true, LauncherChannel = false, DonateUrl = ""
