@@ -481,7 +481,7 @@ namespace QuavoRia
         {
             // An empty ReportTag means reports for this profile carry no srv query or "server"
             // field, and the dialog title has no server suffix.
-            ServerProfile c = new ServerProfile {
+            ServerProfile classic = new ServerProfile {
                 Id = "classic", Title = "3K-Classic", Short = "3K-Classic", FolderName = "3K-Classic",
                 InstallMark = "3K-Classic.install",
                 UserAgent = "K3L/31" + (K3.LauncherBuild > 0 ? " 3K/" + K3.LauncherBuild : ""),
@@ -494,8 +494,8 @@ namespace QuavoRia
                 Decode = ClassicAddresses.S, Token = ClassicAddresses.SecToken, Voice = true, LauncherChannel = true,
                 DonateUrl = "https://www.game-portal.example/topup.html"
             };
-            c.Starter = new ClassicStarter(c);
-            return c;
+            classic.Starter = new ClassicStarter(classic);
+            return classic;
         }
         public static ServerProfile Yaksa()
         {
