@@ -185,13 +185,13 @@ namespace QuavoRia
                 // Any port answering after more than 3000 ms marks the run as slow (N03).
                 if (ms > 3000) slow = true;
             }
-            int code;
+            int webMs;
             bool downloadOk = false;
             foreach (string site in core.SiteRoots(true))
             {
-                string result = Web(core, site + (core.Profile.ApiPath ?? "") + "status.php", out code);
-                // code here holds the elapsed ms from Web, not a status.
-                sb.AppendFormat("web {0}: {1} in {2} ms\r\n", site.StartsWith("https") ? "https" : "http", result, code);
+                string result = Web(core, site + (core.Profile.ApiPath ?? "") + "status.php", out webMs);
+                // webMs holds the elapsed ms from Web, not a status.
+                sb.AppendFormat("web {0}: {1} in {2} ms\r\n", site.StartsWith("https") ? "https" : "http", result, webMs);
                 if (result == "200") downloadOk = true;
             }
             if (Regex.IsMatch(gm, @"(?m)CRASH:")) codes.Add("C01");
