@@ -167,9 +167,9 @@ namespace QuavoRia
             List<int> deadExtra = new List<int>();
             bool slow = false, @try2 = false;
             string host = core.GameHost();
-            int lp = core.Profile.LoginPort;
+            int loginPort = core.Profile.LoginPort;
             int[] ports = core.Profile.ProbePorts != null && core.Profile.ProbePorts.Length > 0
-                ? core.Profile.ProbePorts : new int[] { lp, lp + 4, lp + 5, lp + 6 };
+                ? core.Profile.ProbePorts : new int[] { loginPort, loginPort + 4, loginPort + 5, loginPort + 6 };
             // Each port gets one retry, and only after a failed first attempt. The line reports
             // the first attempt and the follow-up line the retry. Only the final result feeds the
             // codes.
@@ -181,7 +181,7 @@ namespace QuavoRia
                 if (first < 0 && ms >= 0) sb.AppendFormat("  second try {0} ms\r\n", ms);
                 // login starts at -9. If the port list lacks LoginPort, it stays negative and a
                 // login code is still raised.
-                if (port == lp) login = ms; else if (ms < 0) deadExtra.Add(port);
+                if (port == loginPort) login = ms; else if (ms < 0) deadExtra.Add(port);
                 // Any port answering after more than 3000 ms marks the run as slow (N03).
                 if (ms > 3000) slow = true;
             }
