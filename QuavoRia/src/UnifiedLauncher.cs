@@ -165,7 +165,7 @@ namespace QuavoRia
             StringBuilder sb = new StringBuilder();
             int login = -9;
             List<int> deadExtra = new List<int>();
-            bool slow = false, @try2 = false;
+            bool slow = false, try2 = false;
             string host = core.GameHost();
             int loginPort = core.Profile.LoginPort;
             int[] ports = core.Profile.ProbePorts != null && core.Profile.ProbePorts.Length > 0
@@ -175,8 +175,8 @@ namespace QuavoRia
             // codes.
             foreach (int port in ports)
             {
-                int first = TcpMs(host, port, @try2 ? 500 : 6000);
-                int ms = first >= 0 ? first : TcpMs(host, port, @try2 ? 500 : 6000);
+                int first = TcpMs(host, port, try2 ? 500 : 6000);
+                int ms = first >= 0 ? first : TcpMs(host, port, try2 ? 500 : 6000);
                 sb.AppendFormat("direct {0}: {1}\r\n", port, first >= 0 ? first + " ms" : (first == -1 ? "timeout" : "refused or error"));
                 if (first < 0 && ms >= 0) sb.AppendFormat("  second try {0} ms\r\n", ms);
                 // login starts at -9. If the port list lacks LoginPort, it stays negative and a
