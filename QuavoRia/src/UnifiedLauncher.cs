@@ -216,8 +216,7 @@ namespace QuavoRia
         private static string Js(string s)
         {
             StringBuilder sb = new StringBuilder("\"");
-            string text = s ?? "";
-            foreach (char ch in text)
+            foreach (char ch in s ?? "")
             {
                 if (ch == '"' || ch == '\\') sb.Append('\\').Append(ch);
                 else if (ch < 32) sb.AppendFormat("\\u{0:x4}", (int)ch);
