@@ -243,9 +243,9 @@ namespace QuavoRia
                 if (codes.Count == 0) codes.Add("U00");
                 codes.Add("C01");
             }
-            StringBuilder j = new StringBuilder("{");
-            if (srv.Length > 0) j.Append("\"server\":").Append(Js(srv)).Append(",");
-            j.Append("\"issue\":").Append(Js(issue))
+            StringBuilder json = new StringBuilder("{");
+            if (srv.Length > 0) json.Append("\"server\":").Append(Js(srv)).Append(",");
+            json.Append("\"issue\":").Append(Js(issue))
              .Append(",\"diag\":").Append(Js(codes[0]))
              .Append(",\"diags\":").Append(Js(string.Join(" ", codes.ToArray())))
              .Append(",\"account\":").Append(Js(account))
@@ -265,7 +265,7 @@ namespace QuavoRia
                 // Disposing writes the gzip footer, so ToArray must come after this block.
                 using (GZipStream gz = new GZipStream(ms, CompressionMode.Compress, true))
                 {
-                    byte[] raw = Encoding.UTF8.GetBytes(j.ToString());
+                    byte[] raw = Encoding.UTF8.GetBytes(json.ToString());
                     gz.Write(raw, 0, raw.Length);
                 }
                 body = ms.ToArray();
