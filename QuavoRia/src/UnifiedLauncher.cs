@@ -283,7 +283,7 @@ namespace QuavoRia
                     req.Timeout = 60000;
                     req.ReadWriteTimeout = 60000;
                     req.ContentLength = body.Length;
-                    using (Stream sw = req.GetRequestStream()) sw.Write(body, 0, body.Length);
+                    using (Stream rs = req.GetRequestStream()) rs.Write(body, 0, body.Length);
                     int status;
                     string text;
                     try
