@@ -390,8 +390,8 @@ namespace QuavoRia
                 int cur = int.Parse(m.Groups[1].Value);
                 if (cur == to) return true;
                 if (cur != from) return false;
-                Group pg = m.Groups[1];
-                File.WriteAllBytes(Path.Combine(dir, INI), Xor(Latin1.GetBytes(f.Substring(0, pg.Index) + to + f.Substring(pg.Index + pg.Length))));
+                Group digits = m.Groups[1];
+                File.WriteAllBytes(Path.Combine(dir, INI), Xor(Latin1.GetBytes(f.Substring(0, digits.Index) + to + f.Substring(digits.Index + digits.Length))));
                 return ReadPort(dir) == to;
             }
             catch { return false; }
