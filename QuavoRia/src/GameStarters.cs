@@ -319,15 +319,15 @@ namespace QuavoRia
             return true;
         }
 
-        private static void StartVoice(string dir, Process g)
+        private static void StartVoice(string dir, Process game)
         {
             try
             {
                 string helper = Path.Combine(dir, VOICE);
                 // Failures here are swallowed so that a missing or broken helper never turns a
                 // successful game launch into an error.
-                if (g == null || !File.Exists(helper)) return;
-                Spawn(new ProcessStartInfo(helper, "--pid " + g.Id) { WorkingDirectory = dir, UseShellExecute = false });
+                if (game == null || !File.Exists(helper)) return;
+                Spawn(new ProcessStartInfo(helper, "--pid " + game.Id) { WorkingDirectory = dir, UseShellExecute = false });
             }
             catch { }
         }
@@ -610,13 +610,13 @@ namespace QuavoRia
             return true;
         }
 
-        private static void StartVoice(string dir, Process g)
+        private static void StartVoice(string dir, Process game)
         {
             try
             {
                 string helper = Path.Combine(dir, VOICE);
-                if (g == null || !File.Exists(helper)) return;
-                Spawn(new ProcessStartInfo(helper, "--pid " + g.Id) { WorkingDirectory = dir, UseShellExecute = false });
+                if (game == null || !File.Exists(helper)) return;
+                Spawn(new ProcessStartInfo(helper, "--pid " + game.Id) { WorkingDirectory = dir, UseShellExecute = false });
             }
             catch { }
         }
