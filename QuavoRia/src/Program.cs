@@ -127,7 +127,7 @@ namespace QuavoRia
             }
         }
 
-        private static void AfterPhase1(string[] args, Relocator.Outcome ph)
+        private static void AfterPhase1(string[] args, Relocator.Outcome outcome)
         {
             try
             {
@@ -137,7 +137,7 @@ namespace QuavoRia
                     if (args[i] == "--from") from = args[i + 1];
                 // If the blocked game folder is itself the entry point, that folder takes the
                 // place of any "--from" value.
-                if (ph == Relocator.Outcome.Blocked && Relocator.IsEntryPoint(K3.SelfExe, Relocator.BlockedGameDir))
+                if (outcome == Relocator.Outcome.Blocked && Relocator.IsEntryPoint(K3.SelfExe, Relocator.BlockedGameDir))
                 {
                     Relocator.BlockedEntry = true;
                     K3.EntryGameDir = K3.RealPath(Relocator.BlockedGameDir);
@@ -164,16 +164,16 @@ namespace QuavoRia
             ShellFonts.Startup();
             // A guarded start relaunches, and this copy exits at once.
             if (SelfUpdate.EarlyGuard()) { SelfUpdate.Relaunch(args); return 0; }
-            Relocator.Outcome ph = Relocator.Phase1(Profiles.All());
+            Relocator.Outcome outcome = Relocator.Phase1(Profiles.All());
             SelfUpdate.PastPhase1();
-            AfterPhase1(args, ph);
-            if (ph == Relocator.Outcome.NotNeeded) Relocator.EnsureShortcut();
-            if (ph == Relocator.Outcome.Relocated)
+            AfterPhase1(args, outcome);
+            if (outcome == Relocator.Outcome.NotNeeded) Relocator.EnsureShortcut();
+            if (outcome == Relocator.Outcome.Relocated)
             {
                 NoteRelocation(Relocator.HomeDir());
                 return 0;
             }
-            if (ph == Relocator.Outcome.OldLauncher) { SelfUpdate.KeepPath(); return 0; }
+            if (outcome == Relocator.Outcome.OldLauncher) { SelfUpdate.KeepPath(); return 0; }
             RealEngines.Setup();
             bool updated = false;
             bool created;
