@@ -188,11 +188,11 @@ internal static class Relocator {
 					// the old launcher is available and no earlier "yes" was recorded. If the old
 					// launcher starts, nothing is copied.
 					if (IsEntryPoint(self, game) && KeepOld.Available() && IsClassicMain(game, profiles) && !SaidYesBefore(self, selfDir)) {
-						if (KeepOld.AskSwitch(game, new Action<string>(Say))) {
+						if (KeepOld.AskSwitch(game, Say)) {
 							SaidYes = true;
 						} else {
 							string why;
-							if (KeepOld.HandToOld(game, new Action<string>(Say), out why)) {
+							if (KeepOld.HandToOld(game, Say, out why)) {
 								Say("OLD LAUNCHER started (the player said 'not now'; asked again next time)");
 								return Outcome.OldLauncher;
 							}
@@ -221,7 +221,7 @@ internal static class Relocator {
 					// SelfUpdate.OwnBuild forces a replacement even when the home copy carries a
 					// higher file version. An identical hash is checked first, so an equal copy is
 					// never replaced.
-					int handoffBuild = File.Exists(homeExe) ? SelfUpdate.Handoff(homeExe, Path.Combine(home, "launcher3k.ini"), new Action<string>(Say)) : 0;
+					int handoffBuild = File.Exists(homeExe) ? SelfUpdate.Handoff(homeExe, Path.Combine(home, "launcher3k.ini"), Say) : 0;
 					bool copy = true;
 					if (File.Exists(homeExe)) {
 						if (Sha256(homeExe) == sha) {
@@ -314,7 +314,7 @@ internal static class Relocator {
 					Say("RELOCATED home=" + homeExe);
 					// The switch is undone only after the home copy has started. On any failure,
 					// Block does it instead.
-					if (SaidYes) KeepOld.Undo(game, new Action<string>(Say));
+					if (SaidYes) KeepOld.Undo(game, Say);
 					return Outcome.Relocated;
 				} catch (Exception ex) {
 					return Block(game, ex.GetType().Name + ": " + K3.Scrub(ex.Message));
@@ -353,7 +353,7 @@ internal static class Relocator {
 						new ShellSettings(Path.Combine(game, "launcher3k.ini")).Set("swap.yes", "1");
 					} catch {
 					}
-					KeepOld.Undo(game, new Action<string>(Say));
+					KeepOld.Undo(game, Say);
 				}
 				BlockedGameDir = game;
 				BlockedWhy = why;
