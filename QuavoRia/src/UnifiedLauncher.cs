@@ -230,8 +230,8 @@ namespace QuavoRia
             bool own = core.OwnFolder();
             string gm = own ? Tail(core.PathIn("3kgm.log")) : "";
             string tunnel = own ? Tail(core.PathIn("k3tunnel.log")) : "";
-            string laun = own ? Tail(core.PathIn("launcher.log")) : "";
-            laun = Report.WithShellLog(laun);
+            string launcherLog = own ? Tail(core.PathIn("launcher.log")) : "";
+            launcherLog = Report.WithShellLog(launcherLog);
             List<string> codes;
             string summary = Probe(core, gm, tunnel, out codes);
             string srv = Tag(core);
@@ -256,7 +256,7 @@ namespace QuavoRia
              .Append(",\"probes\":").Append(Js(summary))
              .Append(",\"logs\":{\"3kgm.log\":").Append(Js(gm))
              .Append(",\"k3tunnel.log\":").Append(Js(tunnel))
-             .Append(",\"launcher.log\":").Append(Js(laun))
+             .Append(",\"launcher.log\":").Append(Js(launcherLog))
              .Append("}}");
             byte[] body;
             using (MemoryStream ms = new MemoryStream())
