@@ -17,9 +17,9 @@ namespace QuavoRia
         public const int DX = 254;
         static readonly Rectangle CardL = new Rectangle(243, 158, 300, 221);
         static readonly Rectangle CardR = new Rectangle(550, 158, 293, 221);
-        public static readonly Rectangle DstL = new Rectangle(243, 158, 280, 206);
-        public static readonly Rectangle DstX = new Rectangle(530, 158, 280, 206);
-        public static readonly Rectangle DstR = new Rectangle(817, 158, 280, 206);
+        public static readonly Rectangle DstL = new Rectangle(X0, TOP, CW, CH);
+        public static readonly Rectangle DstX = new Rectangle(X0 + CW + GAP, TOP, CW, CH);
+        public static readonly Rectangle DstR = new Rectangle(X0 + 2 * (CW + GAP), TOP, CW, CH);
         static readonly Rectangle Band = new Rectangle(226, 150, 891, 232);
         public static readonly Rectangle CanvasBox = new Rectangle(237, 150, 612, 236);
         static readonly Rectangle YaksaSrc = new Rectangle(550, 159, 293, 219);
@@ -54,11 +54,11 @@ namespace QuavoRia
                 var nt = Lay.R("newsText");
                 // Boosted small mode uses three 16 px news rows. first_row_mid_y is the centre of
                 // the first row, Y + 8.
-                Lay.NewsRows = new[] { new Rectangle(nt.X, nt.Y, nt.Width, 16),
-                    new Rectangle(nt.X, nt.Y + 16, nt.Width, 16),
-                    new Rectangle(nt.X, nt.Y + 32, nt.Width, 16) };
+                Lay.NewsRows = new[] { new Rectangle(nt.X, nt.Y, nt.Width, Small.NEWS_ROW_H),
+                    new Rectangle(nt.X, nt.Y + Small.NEWS_ROW_H, nt.Width, Small.NEWS_ROW_H),
+                    new Rectangle(nt.X, nt.Y + 2 * Small.NEWS_ROW_H, nt.Width, Small.NEWS_ROW_H) };
                 var nr = Lay.T("newsRow");
-                nr["row_h"] = 16.0;
+                nr["row_h"] = (double)Small.NEWS_ROW_H;
                 nr["first_row_mid_y"] = nt.Y + 8.0;
             }
         }
@@ -464,7 +464,7 @@ namespace QuavoRia
             g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
             bool boosted = Small.On && Small.Boost;
             if (boosted) g.PixelOffsetMode = PixelOffsetMode.Default;
-            Font pf = ThreeCardPage.F(boosted ? 13.2f : 12, 600);
+            Font pf = ThreeCardPage.F(boosted ? Small.MIN_PX : 12, 600);
             float tw = pf != null ? g.MeasureString(pill, pf).Width : 80;
             // The 9 px dot plus a gap make up the 12 px added to the text width, so dot and text
             // centre as a group. 80 px is assumed when no font is available.

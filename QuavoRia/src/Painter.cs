@@ -72,7 +72,7 @@ namespace QuavoRia
             {
                 // These are floors only: sizes already above them are kept.
                 foreach (TStyle bt in new TStyle[] { sPill, sTotalLabel, sStatus, sNews, sLink, sDl, sToast })
-                    if (bt.Px < 13.2f) bt.Px = 13.2f;
+                    if (bt.Px < Small.MIN_PX) bt.Px = Small.MIN_PX;
                 if (sTotalNum.Px < 14.7f) sTotalNum.Px = 14.7f;
                 sNews.Stroke = 0.2f;
             }
@@ -848,14 +848,14 @@ namespace QuavoRia
             // new row positions
             if (CardRow3.On && Small.On && Small.Boost)
             {
-                Bitmap bg = Art.Img(v.BgFile); int rw = 826;
+                Bitmap bg = Art.Img(v.BgFile); int rw = Small.LINE_X1 - Small.LINE_X0;
                 CompositingMode oldC = g.CompositingMode;
                 g.CompositingMode = CompositingMode.SourceCopy;
                 // With the boost on, each old separator is overwritten by the background row 3px
                 // above it. Each new separator copies the first old line's row. SourceCopy
                 // replaces the pixels instead of blending.
-                foreach (int ly in Small.OldLines) BlitPart(g, bg, new Rectangle(257, ly - 3, rw, 1), 257, ly);
-                foreach (int ly in Small.NewLines) BlitPart(g, bg, new Rectangle(257, Small.OldLines[0], rw, 1), 257, ly);
+                foreach (int ly in Small.OldLines) BlitPart(g, bg, new Rectangle(Small.LINE_X0, ly - 3, rw, 1), Small.LINE_X0, ly);
+                foreach (int ly in Small.NewLines) BlitPart(g, bg, new Rectangle(Small.LINE_X0, Small.OldLines[0], rw, 1), Small.LINE_X0, ly);
                 g.CompositingMode = oldC;
             }
             // At most one row per layout slot is drawn. A null item skips its slot, but the
@@ -1171,7 +1171,7 @@ namespace QuavoRia
             {
                 sRow = new TStyle(Art.Tahoma, FontStyle.Bold, 11.5f);
                 sRow.Stroke = 0.1f;
-                if (CardRow3.On && Small.On && Small.Boost && sRow.Px < 13.2f) sRow.Px = 13.2f;
+                if (CardRow3.On && Small.On && Small.Boost && sRow.Px < Small.MIN_PX) sRow.Px = Small.MIN_PX;
             }
             Color[] band = Band(page);
             CompositingMode oldC = g.CompositingMode;
