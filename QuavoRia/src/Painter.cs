@@ -403,7 +403,7 @@ namespace QuavoRia
                 g.TextRenderingHint = plain ? TextRenderingHint.AntiAliasGridFit : TextRenderingHint.AntiAlias;
                 using (var brush = new SolidBrush(fill))
                     g.DrawString(plain ? s.Replace(' ', '\u00A0') : s, fnt, brush,
-                        new PointF((float)Math.Round((double)origin.X), (float)Math.Round((double)(origin.Y + asc)) - asc),
+                        new PointF((float)Math.Round(origin.X), (float)Math.Round(origin.Y + asc) - asc),
                         StringFormat.GenericTypographic);
                 g.TextRenderingHint = oldH;
                 g.PixelOffsetMode = oldP;
