@@ -105,8 +105,7 @@ namespace QuavoRia
             if (c != 1) return DstOf(c);
             var sr = YaksaSrc;
             float w = (float)sr.Width * DstR.Height / sr.Height;
-            var d = DstR;
-            return new RectangleF(d.X + (DstR.Width - w) / 2f, DstR.Y, w, DstR.Height);
+            return new RectangleF(DstR.X + (DstR.Width - w) / 2f, DstR.Y, w, DstR.Height);
         }
 
         /// <summary>

@@ -1261,7 +1261,7 @@ namespace QuavoRia
                 {
                     GemIcon(g, icoX, textY - 8, ix, rowEnabled, s);   // 16px gem
                 }
-                else { var im = RowIcon(page, s, i); var ri = ICON_SRC[i].Y; g.DrawImage(im, new Rectangle((int)icoX - 1, ri + d, im.Width, im.Height), 0, 0, im.Width, im.Height, GraphicsUnit.Pixel); }
+                else { var im = RowIcon(page, s, i); g.DrawImage(im, new Rectangle((int)icoX - 1, ICON_SRC[i].Y + d, im.Width, im.Height), 0, 0, im.Width, im.Height, GraphicsUnit.Pixel); }
                 Color lc = !rowEnabled ? Color.FromArgb(150, 142, 134)
                     : comm_ ? (s == 1 ? Color.FromArgb(255, 236, 150) : Color.FromArgb(255, 218, 110))
                     : s == 2 ? Color.FromArgb(214, 204, 186) : s == 1 ? Color.FromArgb(255, 236, 170) : Color.FromArgb(250, 243, 226);

@@ -155,8 +155,7 @@ namespace QuavoRia
         public static System.Drawing.Rectangle Tab(int engine)
         {
             int slot = System.Array.IndexOf(Order, engine);
-            System.Drawing.Rectangle b = Bar;
-            return new System.Drawing.Rectangle(b.X + 6 + slot * 218, Bar.Y + 4, 212, Bar.Height - 8);
+            return new System.Drawing.Rectangle(Bar.X + 6 + slot * 218, Bar.Y + 4, 212, Bar.Height - 8);
         }
 
         private readonly Bitmap[] logo = new Bitmap[3];
