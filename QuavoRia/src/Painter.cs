@@ -1190,7 +1190,7 @@ namespace QuavoRia
             bool comm = ShellLogic.DonateEnabled(v.Cur);
             var cr = ShellLogic.Rows(v);
             // When the last row rectangle is empty, the row before it takes the right end cap.
-            bool regHidden = cr[cr.Length - 1].IsEmpty;   // last row hidden: the one before it takes the end cap
+            bool lastHidden = cr[cr.Length - 1].IsEmpty;   // last row hidden: the one before it takes the end cap
             int count = cr.Length;
             var state = new int[count];
             for (int i = 0; i < count; i++)
@@ -1202,7 +1202,7 @@ namespace QuavoRia
                 // below.
                 state[i] = dn ? 2 : hv ? 1 : 0;
                 if (ShellLogic.Hidden(v, id)) continue;
-                Plate(g, RowSource(page, state[i]), cr[i], i == 0, i == count - 1 || (regHidden && i == count - 2));
+                Plate(g, RowSource(page, state[i]), cr[i], i == 0, i == count - 1 || (lastHidden && i == count - 2));
             }
             g.SmoothingMode = oldS;
             // the separate community plate
@@ -1243,11 +1243,11 @@ namespace QuavoRia
             {
                 var r = cr[i];
                 string lab = ShellLogic.ROW_LABELS[i];
-                bool comm_ = i == count - 1;
-                bool rowEnabled = !comm_ || comm;   // donate is greyed when community is unavailable
-                if (comm_ && donHid) continue;      // hidden donate row: no plate and no label
+                bool donateRow = i == count - 1;
+                bool rowEnabled = !donateRow || comm;   // donate is greyed when community is unavailable
+                if (donateRow && donHid) continue;      // hidden donate row: no plate and no label
                 int s = state[i]; int d = s == 2 ? 1 : 0;
-                float ix = comm_ ? 16 : ICON_SRC[i].Width - 2;
+                float ix = donateRow ? 16 : ICON_SRC[i].Width - 2;
                 float gap = 5;
                 TStyle stl = sRow;
                 float iw = InkW(lab, stl);
@@ -1257,13 +1257,13 @@ namespace QuavoRia
                 float icoX = (float)Math.Round(r.X + (r.Width - (ix + gap + iw)) / 2f) + d;
                 // 15.5 is the mid height of the PlateInside hexagon.
                 float textY = r.Y + 15.5f + d;        // pressed: icon and text shift by one pixel
-                if (comm_)
+                if (donateRow)
                 {
                     GemIcon(g, icoX, textY - 8, ix, rowEnabled, s);   // 16px gem
                 }
                 else { var im = RowIcon(page, s, i); g.DrawImage(im, new Rectangle((int)icoX - 1, ICON_SRC[i].Y + d, im.Width, im.Height), 0, 0, im.Width, im.Height, GraphicsUnit.Pixel); }
                 Color lc = !rowEnabled ? Color.FromArgb(150, 142, 134)
-                    : comm_ ? (s == 1 ? Color.FromArgb(255, 236, 150) : Color.FromArgb(255, 218, 110))
+                    : donateRow ? (s == 1 ? Color.FromArgb(255, 236, 150) : Color.FromArgb(255, 218, 110))
                     : s == 2 ? Color.FromArgb(214, 204, 186) : s == 1 ? Color.FromArgb(255, 236, 170) : Color.FromArgb(250, 243, 226);
                 Text(g, lab, stl, lc, 'i', icoX + ix + gap, textY, null);
             }
