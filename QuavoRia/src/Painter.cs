@@ -71,8 +71,8 @@ namespace QuavoRia
             if (CardRow3.On && Small.On && Small.Boost)
             {
                 // These are floors only: sizes already above them are kept.
-                foreach (TStyle bt in new TStyle[] { sPill, sTotalLabel, sStatus, sNews, sLink, sDl, sToast })
-                    if (bt.Px < Small.MIN_PX) bt.Px = Small.MIN_PX;
+                foreach (TStyle style in new TStyle[] { sPill, sTotalLabel, sStatus, sNews, sLink, sDl, sToast })
+                    if (style.Px < Small.MIN_PX) style.Px = Small.MIN_PX;
                 if (sTotalNum.Px < 14.7f) sTotalNum.Px = 14.7f;
                 sNews.Stroke = 0.2f;
             }
@@ -119,13 +119,13 @@ namespace QuavoRia
                 float ink = InkW(sample, st);
                 if (ink > 0)
                 {
-                    float r2 = (float)(wantInk / ink);
+                    float scale = (float)(wantInk / ink);
                     Notes.Add(name + ": " + ShellFonts.Name(st.Fam) + " " + st.St + " " + st.Px.ToString("0.00") +
-                              "px, sample ink " + ink.ToString("0.00") + " want " + wantInk.ToString("0.00") + " -> x" + r2.ToString("0.000"));
+                              "px, sample ink " + ink.ToString("0.00") + " want " + wantInk.ToString("0.00") + " -> x" + scale.ToString("0.000"));
                     // Only corrections between x0.85 and x1.18 are applied. For example, want 60
                     // with ink 55 gives x1.091 and is used. Want 80 with ink 55 gives x1.45, which
                     // is only logged, and the size is kept.
-                    if (r2 > 0.85f && r2 < 1.18f) st.Px *= r2;
+                    if (scale > 0.85f && scale < 1.18f) st.Px *= scale;
                     // This drops widths measured at the size used before the correction.
                     widthCache.Clear();
                 }
@@ -604,8 +604,8 @@ namespace QuavoRia
                   var avs = Lay.Obj(Lay.Root, "approved_sample_values");
                   // The tick keeps the same distance from the label's ink left edge that it has in
                   // the layout sample, so it follows the label when the label moves.
-                  float curR = bs.X - (float)Lay.Num(avs, "tick_" + a + "_label_start_x");
-                  Blit(g, Art.Sprite(bs, page), (int)Math.Round(lr.Left + curR), bs.Y + b, false);
+                  float tickDx = bs.X - (float)Lay.Num(avs, "tick_" + a + "_label_start_x");
+                  Blit(g, Art.Sprite(bs, page), (int)Math.Round(lr.Left + tickDx), bs.Y + b, false);
               }
             }
 
@@ -658,8 +658,8 @@ namespace QuavoRia
             TStyle tl = sTotalLabel, tn = sTotalNum;
             if (total > room)   // still too wide (huge speeds): shrink both proportionally
             {
-                float r3 = (room - dotR.Width - g1 - g2) / (lw + nw);
-                tl = tl.At(tl.Px * r3); tn = tn.At(tn.Px * r3);
+                float scale = (room - dotR.Width - g1 - g2) / (lw + nw);
+                tl = tl.At(tl.Px * scale); tn = tn.At(tn.Px * scale);
                 lw = InkW(label, tl); nw = InkW(number, tn);
                 total = dotR.Width + g1 + lw + g2 + nw;
             }
@@ -867,11 +867,11 @@ namespace QuavoRia
                 if (it == null) continue;
                 Rectangle nrm = Lay.NewsRows[i];
                 float mid = y0 + i * rh;
-                bool isel = v.Hot == "news" + i;
-                if (isel)
+                bool hot = v.Hot == "news" + i;
+                if (hot)
                 {
-                    int rgtl = ShellLogic.NewsRightLimit(e, i);
-                    int n = Math.Min(nrm.Width + 4, rgtl - (nrm.X - 2));
+                    int rightEdge = ShellLogic.NewsRightLimit(e, i);
+                    int n = Math.Min(nrm.Width + 4, rightEdge - (nrm.X - 2));
                     using (var sb = new LinearGradientBrush(new Rectangle(nrm.X - 3, nrm.Y, nrm.Width + 6, nrm.Height), Color.FromArgb(70, 214, 150, 60), Color.FromArgb(10, 214, 150, 60), LinearGradientMode.Horizontal))
                         g.FillRectangle(sb, nrm.X - 2, nrm.Y, n, nrm.Height - 1);
                 }
@@ -887,9 +887,9 @@ namespace QuavoRia
                 // For example, with dr 700, tx 300 and a date 80 wide, the title gets 700-94-300 =
                 // 306.
                 float maxTitleW = (rightLimit != int.MaxValue ? Math.Min(dr, rightLimit) : dr) - (dsW > 0 ? dsW + 14 : 0) - tx;
-                Text(g, Fit(it.title ?? "", sNews, maxTitleW), sNews, isel ? hov : col, 'l', tx, mid, null);
+                Text(g, Fit(it.title ?? "", sNews, maxTitleW), sNews, hot ? hov : col, 'l', tx, mid, null);
                 if (dsW > 0)
-                    Text(g, ds, sNews, isel ? hov : cd, 'r', dr, mid, null);
+                    Text(g, ds, sNews, hot ? hov : cd, 'r', dr, mid, null);
             }
             // auto-update checkbox and the hover marks
             if (e.AutoUpdate) Sprite(g, "tick_box", v.Page);
@@ -1364,8 +1364,8 @@ namespace QuavoRia
             string text = Fit(v.Toast, sToast, nr.Width - 60);
             // The box is the fitted ink width plus 34, and 26 high, centred one pixel below the
             // news area's middle.
-            float w = InkW(text, sToast) + 34, h2 = 26;
-            var box = new RectangleF(cx - w / 2f, cy - h2 / 2f, w, h2);
+            float w = InkW(text, sToast) + 34, h = 26;
+            var box = new RectangleF(cx - w / 2f, cy - h / 2f, w, h);
             using (var p = Round(box, 10))
             {
                 using (var bb = new SolidBrush(Color.FromArgb(a * 238 / 255, 20, 6, 4)))
