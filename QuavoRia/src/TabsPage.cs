@@ -289,15 +289,15 @@ namespace QuavoRia
                     new System.Drawing.RectangleF(x + 13, r.Y + 17, (r.Right - x) - 17, 17),
                     StringAlignment.Near, StringAlignment.Center);
             }
-            string txt, by;
-            int nCap;
-            ThreeCardPage.Total(v, out txt, out by, out nCap);
+            string label, number;
+            int dot;
+            ThreeCardPage.Total(v, out label, out number, out dot);
             ThreeCardPage.Text(g, "ออนไลน์รวม", ThreeCardPage.F(11.5f, 400),
                 System.Drawing.Color.FromArgb(200, 190, 210),
                 new System.Drawing.RectangleF(TotalR.X, TotalR.Y + 1, TotalR.Width, 16),
                 StringAlignment.Center, StringAlignment.Center);
-            ThreeCardPage.Dot(g, new System.Drawing.RectangleF(TotalR.X + 8, TotalR.Y + 21, 10, 10), nCap);
-            ThreeCardPage.Text(g, by, ThreeCardPage.F(14.5f, 600),
+            ThreeCardPage.Dot(g, new System.Drawing.RectangleF(TotalR.X + 8, TotalR.Y + 21, 10, 10), dot);
+            ThreeCardPage.Text(g, number, ThreeCardPage.F(14.5f, 600),
                 System.Drawing.Color.FromArgb(255, 236, 178),
                 new System.Drawing.RectangleF(TotalR.X + 18, TotalR.Y + 15, TotalR.Width - 18, 20),
                 StringAlignment.Center, StringAlignment.Center);

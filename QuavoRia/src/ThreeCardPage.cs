@@ -206,9 +206,9 @@ namespace QuavoRia
         /// <summary>
         /// The total online over every card, as ShellLogic.TotalPill.
         /// </summary>
-        public static void Total(ViewState v, out string txt, out string by, out int nCap)
+        public static void Total(ViewState v, out string label, out string number, out int dot)
         {
-            ShellLogic.TotalPill(v.Eng, out txt, out by, out nCap);
+            ShellLogic.TotalPill(v.Eng, out label, out number, out dot);
         }
     }
 }
