@@ -338,13 +338,13 @@ namespace QuavoRia
             g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
             g.PixelOffsetMode = PixelOffsetMode.Default;
 
-            string[] T = HdrText[tab];
+            string[] text = HdrText[tab];
             var leftLines = new System.Collections.Generic.List<string>();
             var rightLines = new System.Collections.Generic.List<string>();
             // The first two lines sit under the name on the left. The rest go to the right block:
             // two lines, or three for legacy.
-            for (int i = 0; i < T.Length; i++)
-                (i < 2 ? leftLines : rightLines).Add(T[i]);
+            for (int i = 0; i < text.Length; i++)
+                (i < 2 ? leftLines : rightLines).Add(text[i]);
             var fmt = new StringFormat(StringFormatFlags.NoWrap | StringFormatFlags.NoClip) { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Near };
             try
             {
@@ -455,11 +455,11 @@ namespace QuavoRia
             bool sel = v.Sel == c;
             // Legacy uses the left card's layout rects because its bitmap is CardL-sized. Fwd with
             // index 2 then moves them onto the middle card.
-            string L = c == 1 ? "R" : "L";
+            string side = c == 1 ? "R" : "L";
 
             string pill; int dot;
             ShellLogic.CardPill(e, out pill, out dot);
-            RectangleF pr = Fwd(Lay.R("card" + L + "_pill"), c);
+            RectangleF pr = Fwd(Lay.R("card" + side + "_pill"), c);
             g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
             bool boosted = Small.On && Small.Boost;
             if (boosted) g.PixelOffsetMode = PixelOffsetMode.Default;
@@ -473,12 +473,12 @@ namespace QuavoRia
             ThreeCardPage.Text(g, pill, pf, dot == 1 ? Color.FromArgb(255, 110, 90) : (dot == 0 ? Color.FromArgb(120, 240, 130) : Color.FromArgb(170, 164, 156)),
                 new RectangleF(dx + 11, pr.Y - 1, tw + 6, pr.Height + 2), StringAlignment.Near, StringAlignment.Center);
 
-            string press = c == 2 ? "tab_legacy" : "btn" + L;
+            string press = c == 2 ? "tab_legacy" : "btn" + side;
             // The pressed look shows only while the pointer is still over the element it went down
             // on. The label then drops 1 px.
             bool pressed = v.Hot == press && v.Down == press;
             string label = ShellLogic.CardLabel(e, sel);
-            RectangleF br = Fwd(Lay.R("card" + L + "_button"), c);
+            RectangleF br = Fwd(Lay.R("card" + side + "_button"), c);
             if (pressed) br.Offset(0, 1);
             Font bf = null;
             try { bf = ShellUi.F(boosted ? 9.9f : 9.5f, FontStyle.Bold); } catch { }
