@@ -70,7 +70,7 @@ namespace QuavoRia {
     public static FontFamily Kanit600, Kanit800, Tahoma;
     static PrivateFontCollection pfc;
     static List<KeyValuePair<IntPtr, int>> kanitMem = new List<KeyValuePair<IntPtr, int>>();
-    static FontFamily rawKanitA, rawKanitB;
+    static FontFamily rawKanit600, rawKanit800;
 
     static readonly object fontLock = new object();
     static bool kanitTried;
@@ -89,7 +89,7 @@ namespace QuavoRia {
     public static void LoadFonts() {
       if (tried) return;
       LoadKanit();
-      FontFamily fk6 = rawKanitA, fk8 = rawKanitB;      // 'tried' is not latched until this call completes
+      FontFamily fk6 = rawKanit600, fk8 = rawKanit800;      // 'tried' is not latched until this call completes
       if (fk6 != null && !ShellFonts.Usable(fk6)) { Problems.Add("Kanit-600 not usable"); fk6 = null; }
       if (fk8 != null && !ShellFonts.Usable(fk8)) { Problems.Add("Kanit-800 not usable"); fk8 = null; }
       FontFamily fTahoma = null;
@@ -139,12 +139,12 @@ namespace QuavoRia {
         FontFamily[] fams = pfc.Families;
         foreach (FontFamily fam in fams) {
           string n = ShellFonts.Name(fam);
-          if (n.IndexOf("Semi", StringComparison.OrdinalIgnoreCase) >= 0) rawKanitA = fam;
-          else if (n.IndexOf("Extra", StringComparison.OrdinalIgnoreCase) >= 0) rawKanitB = fam;
+          if (n.IndexOf("Semi", StringComparison.OrdinalIgnoreCase) >= 0) rawKanit600 = fam;
+          else if (n.IndexOf("Extra", StringComparison.OrdinalIgnoreCase) >= 0) rawKanit800 = fam;
         }
         // With a single family, both slots point to the same family.
-        if (rawKanitA == null && fams.Length > 0) rawKanitA = fams[0];
-        if (rawKanitB == null && fams.Length > 0) rawKanitB = fams[fams.Length - 1];
+        if (rawKanit600 == null && fams.Length > 0) rawKanit600 = fams[0];
+        if (rawKanit800 == null && fams.Length > 0) rawKanit800 = fams[fams.Length - 1];
       } catch (Exception e) { Problems.Add("Kanit: " + e.Message); }
       }
     }
@@ -154,7 +154,7 @@ namespace QuavoRia {
       var list = new List<FontFamily>();
       try {
         LoadKanit();
-        foreach (FontFamily f in new[] { rawKanitA, rawKanitB })
+        foreach (FontFamily f in new[] { rawKanit600, rawKanit800 })
           if (f != null && !list.Contains(f) && ShellFonts.Usable(f)) list.Add(f);
         // ForGdi registers every embedded font file, not only this family.
         if (list.Count > 0) ForGdi(list[0]);
@@ -167,7 +167,7 @@ namespace QuavoRia {
         if (fam == null || gdiDone) return;
         // System families return here without setting gdiDone, so a later embedded family can
         // still trigger the registration.
-        if (!object.ReferenceEquals(fam, rawKanitA) && !object.ReferenceEquals(fam, rawKanitB)) return;
+        if (!object.ReferenceEquals(fam, rawKanit600) && !object.ReferenceEquals(fam, rawKanit800)) return;
         lock (fontLock) {
           if (gdiDone) return;
           // The flag is set before registering and the call results are ignored, so a failed
