@@ -44,18 +44,18 @@ namespace QuavoRia
         {
             var o = new Bitmap(w, h, PixelFormat.Format32bppArgb);
             // premultiplied -> straight alpha.
-            var gd = new byte[src.Length];
-            // Fully transparent pixels are skipped and stay all zero in gd.
+            var straight = new byte[src.Length];
+            // Fully transparent pixels are skipped and stay all zero in straight.
             for (int i = 0; i < src.Length; i += 4)
             {
                 int a = src[i + 3];
                 if (a == 0) continue;
                 // Example: channel 64 at alpha 128 gives 64*255/128 = 127. Min caps channels
                 // larger than alpha.
-                gd[i]     = (byte)Math.Min(255, (src[i]     * 255) / a);
-                gd[i + 1] = (byte)Math.Min(255, (src[i + 1] * 255) / a);
-                gd[i + 2] = (byte)Math.Min(255, (src[i + 2] * 255) / a);
-                gd[i + 3] = (byte)a;
+                straight[i]     = (byte)Math.Min(255, (src[i]     * 255) / a);
+                straight[i + 1] = (byte)Math.Min(255, (src[i + 1] * 255) / a);
+                straight[i + 2] = (byte)Math.Min(255, (src[i + 2] * 255) / a);
+                straight[i + 3] = (byte)a;
             }
             var d = o.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly,
                 PixelFormat.Format32bppArgb);
@@ -64,7 +64,7 @@ namespace QuavoRia
                 int row = w * 4;
                 // The stride can be larger than w*4, so the rows are copied one at a time.
                 for (int y = 0; y < h; y++)
-                    Marshal.Copy(gd, y * row, new IntPtr(d.Scan0.ToInt64() + (long)y * d.Stride), row);
+                    Marshal.Copy(straight, y * row, new IntPtr(d.Scan0.ToInt64() + (long)y * d.Stride), row);
             }
             finally { o.UnlockBits(d); }
             return o;
