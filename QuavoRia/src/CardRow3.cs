@@ -45,7 +45,7 @@ namespace QuavoRia
             {
                 rectsMoved = true;
                 for (int i = 0; i < ShellLogic.LINK_RECTS.Length; i++)
-                    ShellLogic.LINK_RECTS[i].Offset(127, 0);
+                    ShellLogic.LINK_RECTS[i].Offset(DX / 2, 0);
                 ShellLogic.DL_PAUSE_RECT.Offset(DX, 0);
                 ShellLogic.DL_CANCEL_RECT.Offset(DX, 0);
             }
