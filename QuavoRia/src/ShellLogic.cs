@@ -369,7 +369,7 @@ namespace QuavoRia
             string dir = Norm(start);
             if (dir.Length == 0) { err = "กรุณาเลือกโฟลเดอร์ที่จะติดตั้ง " + p.Title; return -1; }
             string other = "โฟลเดอร์นี้มีเกมของ" + (string.IsNullOrEmpty(otherTitle) ? "เซิร์ฟอื่น" : " " + otherTitle + " ") + "อยู่แล้ว\n  " + dir + "\nกรุณาเลือกโฟลเดอร์อื่น";
-            if (InForeign(dir, foreign)) { err = other; return -1; }
+            if (Foreign(dir, foreign)) { err = other; return -1; }
             string kind = KindOf(p, dir);
             if (kind == p.Id) { where = dir; return 1; }
             if (kind == "empty") { where = dir; return 0; }
@@ -378,12 +378,12 @@ namespace QuavoRia
             string sub = Norm(Path.Combine(dir, p.FolderName));
             kind = KindOf(p, sub);
             if (kind == p.Id) { where = sub; return 1; }
-            if (kind == "empty" && !InForeign(sub, foreign)) { where = sub; return 0; }
+            if (kind == "empty" && !Foreign(sub, foreign)) { where = sub; return 0; }
             err = kind == "not-game" ? "โฟลเดอร์นี้มีไฟล์อื่นอยู่แล้ว\n  " + sub + "\nกรุณาเลือกโฟลเดอร์ว่าง" : other;
             return -1;
         }
 
-        private static bool InForeign(string dir, IList<string> foreign)
+        private static bool Foreign(string dir, IList<string> foreign)
         {
             if (foreign != null) foreach (string f in foreign) if (Nested(dir, f)) return true;
             return false;
