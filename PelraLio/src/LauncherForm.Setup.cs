@@ -88,7 +88,7 @@ namespace PelraLio
             fBarBig = Program.F(9f, FontStyle.Bold);
             fSmall = Program.F(7.5f, FontStyle.Bold);
             hoverRow = -1;
-            label = "";
+            updaterStatus = "";
             statusText = "";
             speedText = "";
             statusColor = StatusText;

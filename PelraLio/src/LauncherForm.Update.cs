@@ -197,7 +197,7 @@ namespace PelraLio {
             installing = !File.Exists(Path.Combine(Program.Dir, "SOLData.pak"));          /* ติดตั้งครั้งแรก: โหลดเลยไม่ต้องถาม */
             up = new Updater(Program.Dir, Program.BaseUrls());
             up.AutoDownload = autoUpd || installing;
-            up.Status   += t => UI(() => { label = t; SetStatus(t, StatusText); });
+            up.Status   += t => UI(() => { updaterStatus = t; SetStatus(t, StatusText); });
             up.Progress += (d, t) => UI(() => OnProgress(d, t));
             // The callbacks use this local copy, so they refer to this updater even after up is
             // cleared or replaced.
@@ -432,7 +432,7 @@ namespace PelraLio {
                 return;
             }
             speedText = SpeedText(speedWin, done, total);
-            statusText = label; statusColor = StatusText;
+            statusText = updaterStatus; statusColor = StatusText;
             // Only the bar area plus 2 px is repainted on each tick.
             Invalidate(Rectangle.Inflate(BAR, 2, 2));
         }

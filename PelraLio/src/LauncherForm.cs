@@ -66,7 +66,7 @@ namespace PelraLio
         string hot, pressed;
         int hoverRow = -1;
         bool playEnabled;
-        string label, statusText, speedText;
+        string updaterStatus, statusText, speedText;
         Color statusColor;
         double progress;
         readonly Queue<KeyValuePair<DateTime, long>> speedWin;
@@ -485,7 +485,7 @@ namespace PelraLio
             }
         }
 
-        // ===== ANIMATION TIMER (drives pulse + bar; fires against the foreground window only) =====
+        // ===== ANIMATION STEP (each render tick; drives pulse + bar; fires against the foreground window only) =====
         void AnimTick()
         {
             int now = Environment.TickCount;
