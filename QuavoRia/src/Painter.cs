@@ -547,7 +547,7 @@ namespace QuavoRia
 
         private void DrawCard(Graphics g, ViewState v, int c)
         {
-            string a = c == 0 ? "L" : "R";
+            string side = c == 0 ? "L" : "R";
             string page = v.Page;
             var eng = v.Eng[c];
             bool focused = v.Sel == c;
@@ -562,8 +562,8 @@ namespace QuavoRia
                 Color pc = pillOut == 1 ? Red
                     : pillOut == 0 ? Lay.Col(pm, "color")
                     :                Grey;
-                Rectangle dpr = Lay.R("card" + a + "_pillDot"), prr = Lay.R("card" + a + "_pillText");
-                PointF pt = Lay.At(pm, a);
+                Rectangle dpr = Lay.R("card" + side + "_pillDot"), prr = Lay.R("card" + side + "_pillText");
+                PointF pt = Lay.At(pm, side);
                 float inkW = (float)Lay.Num(pm, "sample_ink_w");
                 // The layout sample fixes the gap: pt.X is the centre of the sample ink. For
                 // example, a dot at 100..110, pt.X 150 and a sample 40 wide give gap 20 and centre
@@ -583,15 +583,15 @@ namespace QuavoRia
             }
 
             // ---- action button: max text width 122, per-side art from the atlas ------
-            string id = "btn" + a;
+            string id = "btn" + side;
             bool hv = v.Hot == id, dn = hv && v.Down == id;
-            if (hv) Sprite(g, "cardbtn_" + a + (dn ? "_pressed" : "_hover") + (focused ? "_sel" : ""), page);
+            if (hv) Sprite(g, "cardbtn_" + side + (dn ? "_pressed" : "_hover") + (focused ? "_sel" : ""), page);
             if (!three)
             {
               var bm = Lay.T("cardButton");
               string label = ShellLogic.CardLabel(eng, focused);
-              PointF bt = Lay.At(bm, a); int b = dn ? 1 : 0;
-              Color ol = Lay.Hex(Lay.Str(Lay.Obj(bm, "outline"), a));
+              PointF bt = Lay.At(bm, side); int b = dn ? 1 : 0;
+              Color ol = Lay.Hex(Lay.Str(Lay.Obj(bm, "outline"), side));
               TStyle s = sCardBtn;
               float lw = InkW(label, s);
               // Widths over 122 scale the size down. For example, a label 150 wide gets x0.813.
@@ -600,11 +600,11 @@ namespace QuavoRia
               // the tick follows the label's ink left edge
               if (focused && label == "เลือกอยู่")
               {
-                  var bs = Lay.S("tick_btn_" + a);
+                  var bs = Lay.S("tick_btn_" + side);
                   var avs = Lay.Obj(Lay.Root, "approved_sample_values");
                   // The tick keeps the same distance from the label's ink left edge that it has in
                   // the layout sample, so it follows the label when the label moves.
-                  float tickDx = bs.X - (float)Lay.Num(avs, "tick_" + a + "_label_start_x");
+                  float tickDx = bs.X - (float)Lay.Num(avs, "tick_" + side + "_label_start_x");
                   Blit(g, Art.Sprite(bs, page), (int)Math.Round(lr.Left + tickDx), bs.Y + b, false);
               }
             }
@@ -613,7 +613,7 @@ namespace QuavoRia
             int busy = ShellLogic.BusyPercent(eng);
             if (!focused && busy >= 0)
             {
-                Rectangle br = Lay.R("card" + a + "_button");
+                Rectangle br = Lay.R("card" + side + "_button");
                 // The track is inset 44px on each side and 3.4px high. The fill is at least one
                 // track height, so 0% still shows a round dot. A negative percent draws no bar.
                 var track = new RectangleF(br.X + 44, br.Bottom - 9, br.Width - 88, 3.4f);
@@ -633,10 +633,10 @@ namespace QuavoRia
             var lm = Lay.T("totalLabel");
             var nm = Lay.T("totalNumber");
             string label, number;
-            int outq;
+            int totalDot;
             // three-card mode totals every card; otherwise the two cards
-            if (CardRow3.On && v.HasLegacy) ShellLogic.TotalPill(v.Eng, out label, out number, out outq);
-            else ShellLogic.TotalPill(v.Eng[0], v.Eng[1], out label, out number, out outq);
+            if (CardRow3.On && v.HasLegacy) ShellLogic.TotalPill(v.Eng, out label, out number, out totalDot);
+            else ShellLogic.TotalPill(v.Eng[0], v.Eng[1], out label, out number, out totalDot);
             Rectangle dotR = Lay.R("totalPillDot"), pillR = Lay.R("totalPill");
             PointF tlp = Lay.At(lm, null), tnp = Lay.At(nm, null);
             float g1 = tlp.X - dotR.Right;
@@ -664,13 +664,13 @@ namespace QuavoRia
                 total = dotR.Width + g1 + lw + g2 + nw;
             }
             int dx = (int)Math.Round(center - total / 2f);
-            var dotP = Lay.S(DotName("total", outq));
+            var dotP = Lay.S(DotName("total", totalDot));
             Blit(g, Art.Sprite(dotP, v.Page), dx + (dotP.X - dotR.X), dotP.Y, false);
             RectangleF lr = Text(g, label, tl, Lay.Col(lm, "color"), 'l', dx + dotR.Width + g1, tlp.Y, null);
             // A number starting with a digit uses the layout colour. Anything else is red when
-            // outq is 1 and grey otherwise.
+            // totalDot is 1 and grey otherwise.
             Color numberColor = (number.Length > 0 && char.IsDigit(number[0])) ? Lay.Col(nm, "color")
-                : (outq == 1 ? Red : Grey);
+                : (totalDot == 1 ? Red : Grey);
             // The number never starts closer than 6px to the label's drawn right edge.
             Text(g, number, tn, numberColor, 'i', Math.Max(lr.Right + 6, dx + dotR.Width + g1 + lw + g2), tnp.Y, null);
         }
